@@ -1,0 +1,12 @@
+namespace LogManager
+{
+    /// <summary>
+    /// Values start at 1, so default(LogLevel) is 0 and matches no member.
+    /// </summary>
+    public enum LogLevel
+    {
+        INFO = 1,
+        WARRNING = 2,
+        ERROR = 3
+    }
+}

@@ -1,0 +1,14 @@
+namespace OnlineSignerLocal.Model.Inputs
+{
+    /// <summary>
+    /// Verify request holding only raw bytes; it has no validator attribute.
+    /// </summary>
+    public class EdocVerifyInput
+    {
+        public byte[] RawData { get; set; }
+
+        public EdocVerifyInput()
+        {
+        }
+    }
+}

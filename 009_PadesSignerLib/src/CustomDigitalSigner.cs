@@ -1,0 +1,56 @@
+using iTextSharp0.text.pdf;
+using Org.BouncyCastle.Security;
+using PadesSignerLib.Internal;
+
+namespace PadesSignerLib
+{
+    public class CustomDigitalSigner
+    {
+        public ITSAClient TsaClient { get; set; }
+        public bool Multisignature { get; set; }
+        public bool Detached { get; set; }
+        public bool Cades { get; set; }
+        public bool AddCaCertificate { get; set; }
+        /// <summary>
+        /// The TsaClient value is copied into this object only in the constructors. Setting
+        /// TsaClient later does not reach it.
+        /// </summary>
+        private PRILERO digitalSigner = new PRILERO();
+
+        public CustomDigitalSigner(ISigner signer, ITSAClient tsa)
+        {
+            this.SignatureCreater = signer;
+            this.TsaClient = tsa;
+            digitalSigner.TsaClient = this.TsaClient;
+        }
+
+
+
+        public CustomDigitalSigner(ISigner signer)
+        {
+            this.SignatureCreater = signer;
+            this.TsaClient = null;
+            digitalSigner.TsaClient = this.TsaClient;
+        }
+
+        public ISigner SignatureCreater { get; set; }
+
+        /// <summary>
+        /// certinf is ignored. The external ISigner signs the bytes it is given with its own key.
+        /// </summary>
+        private byte[] SignByMsCertificate(byte[] data, CertificateInfo certinf)
+        {
+            return SignatureCreater.Sign(data);
+        }
+
+        /// <summary>
+        /// The CMS built here is parsed back through SignedDocument. Output that does not parse
+        /// raises "invalid CMS".
+        /// </summary>
+        internal SignedDocument Sign(byte[] data, CertificateInfo cert)
+        {
+            byte[] cmsContent = digitalSigner.Sign(data, cert, SignByMsCertificate, false);
+            return SignedDocument.FromByteArray(cmsContent);
+        }
+    }
+}
