@@ -44,7 +44,7 @@ namespace AlgorithmManagerLayer
         public static void DetermineAlgorithmType(X509Certificate2 signatureCertificate)
         {
             var algorithmType = signatureCertificate.SignatureAlgorithm.FriendlyName;
-            LoggerFormat.StoreLogs($"signatureCertificate.SignatureAlgorithm.FriendlyName: {algorithmType}", LogLevel.Info);
+            LoggerFormat.StoreLogs($"signatureCertificate.SignatureAlgorithm.FriendlyName: {algorithmType}", LogLevel.INFO);
 
             // The match is case-sensitive and checks sha256 first; a name with neither substring
             // leaves the current algorithm unchanged.

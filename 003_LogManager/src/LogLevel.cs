@@ -7,6 +7,8 @@ namespace LogManager
     {
         INFO = 1,
         WARRNING = 2,
-        ERROR = 3
+        ERROR = 3,
+        DEBUG = 4,
+        FATAL = 5
     }
 }

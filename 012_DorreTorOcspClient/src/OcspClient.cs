@@ -74,7 +74,7 @@ namespace DorreTor.Ocsp.Client
 			OcspResponse resp = QueryOcspServer(ocspReq);
 			/* Check the response - it should be a successful full response with the same
 			 * number of certificate responses as queried. */
-			if (resp.Status != OcspResponseType.SUCCESSFUL)
+			if (resp.Status != OcspResponseType.Good)
 			{
 				LoggerFormat.StoreLogs(string.Format("Server returned error: {0}", resp.Status), LogLevel.ERROR);
 				throw new OcspNegativeResponseException(resp.Status, "Server returned error: {0}", resp.Status);
@@ -122,7 +122,7 @@ namespace DorreTor.Ocsp.Client
 			ocspBean.Decode(respdata);
 
 			/* If successful, we may need to check if it's a trusted responder */
-			if (ocspBean.Status == OcspResponseType.SUCCESSFUL) {
+			if (ocspBean.Status == OcspResponseType.Good) {
 				/* Get the CA certificate - we must have this. */
 				X509Certificate2 signingCert = ocspBean.SigningCert;
 				if (signingCert == null) {
