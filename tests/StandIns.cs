@@ -11,7 +11,7 @@ namespace OnlineSignerLocal.Tests
 {
     /// <summary>
     /// Starts the stand-ins of stubs/ for a test collection, each on a free loopback port: the
-    /// time-stamp server and the OCSP responder over the test CA's index.
+    /// time-stamp server and the OCSP responder over the test CA's index; more on request.
     /// </summary>
     public sealed class StandIns : IDisposable
     {
@@ -39,6 +39,12 @@ namespace OnlineSignerLocal.Tests
             }
             return null;
         });
+
+        /// <summary>
+        /// The update server stand-in over a folder made by its prepare command.
+        /// </summary>
+        public Uri StartUpdateServer(string folder) =>
+            Start("python3", $"{RepoFile("stubs/update-server/update-server.py")} serve {folder} 0", p => p.StandardOutput.ReadLine());
 
         /// <summary>
         /// Starts a stand-in and reads where it listens from its output; the rest of its output is
