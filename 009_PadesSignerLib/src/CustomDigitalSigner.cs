@@ -1,4 +1,4 @@
-using iTextSharp0.text.pdf;
+using iTextSharp.text.pdf;
 using Org.BouncyCastle.Security;
 using PadesSignerLib.Internal;
 
@@ -6,7 +6,7 @@ namespace PadesSignerLib
 {
     public class CustomDigitalSigner
     {
-        public ITSAClient TsaClient { get; set; }
+        public ITsaClient TsaClient { get; set; }
         public bool Multisignature { get; set; }
         public bool Detached { get; set; }
         public bool Cades { get; set; }
@@ -17,7 +17,7 @@ namespace PadesSignerLib
         /// </summary>
         private PRILERO digitalSigner = new PRILERO();
 
-        public CustomDigitalSigner(ISigner signer, ITSAClient tsa)
+        public CustomDigitalSigner(ISigner signer, ITsaClient tsa)
         {
             this.SignatureCreater = signer;
             this.TsaClient = tsa;
@@ -49,6 +49,9 @@ namespace PadesSignerLib
         /// </summary>
         internal SignedDocument Sign(byte[] data, CertificateInfo cert)
         {
+            digitalSigner.Cades = Cades;
+            digitalSigner.AddCaCertificate = AddCaCertificate;
+            digitalSigner.Detached = Detached;
             byte[] cmsContent = digitalSigner.Sign(data, cert, SignByMsCertificate, false);
             return SignedDocument.FromByteArray(cmsContent);
         }

@@ -1,5 +1,5 @@
-using iTextSharp0.text;
-using iTextSharp0.text.pdf;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.X509;
 using PadesSignerLib.Internal;
@@ -36,7 +36,7 @@ namespace PadesSignerLib
         private int signaturePositionUpperRightX;
         private int signaturePositionUpperRightY;
 
-        public ITSAClient TsaClient
+        public ITsaClient TsaClient
         {
             get
             {
@@ -221,7 +221,7 @@ namespace PadesSignerLib
             // Append mode (true) keeps earlier revisions and signatures intact; if the file cannot
             // be opened that way, the catch retries with a full rewrite.
             PdfReader reader = new PdfReader(sourceStream);
-            PdfReader.unethicalreading = true;
+            PdfReader.AllowOpenWithFullPermissions = true;
             PdfStamper stamper;
 
             try
@@ -229,7 +229,7 @@ namespace PadesSignerLib
                 // The null character means the output keeps the PDF version of the source file.
                 stamper = PdfStamper.CreateSignature(reader, destinationStream, '\0', null, true);
             }
-            catch (iTextSharp0.text.DocumentException)
+            catch (iTextSharp.text.DocumentException)
             {
                 reader.Close();
                 // The reader is rebuilt from the same stream because the first reader was closed.
@@ -252,7 +252,7 @@ namespace PadesSignerLib
         {
             Image img = null;
 
-            if (SignatureImg != null) img = Image.GetInstance(SignatureImg, BaseColor.WHITE);
+            if (SignatureImg != null) img = Image.GetInstance((byte[])new System.Drawing.ImageConverter().ConvertTo(SignatureImg, typeof(byte[])));
 
             // The original file length is read here but is not used below.
             long fileLength = reader.FileLength;
@@ -296,13 +296,13 @@ namespace PadesSignerLib
                 signaturePositionUpperRightY = 80;
             }
 
-            appearance.SetVisibleSignature(new iTextSharp0.text.Rectangle(signaturePositionLowerLeftX, signaturePositionLowerLeftY, signaturePositionUpperRightX, signaturePositionUpperRightY), signPage, null);
+            appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(signaturePositionLowerLeftX, signaturePositionLowerLeftY, signaturePositionUpperRightX, signaturePositionUpperRightY), signPage, null);
             // No private key is given to iText. The signature bytes come from the external signer
             // further down.
             appearance.SetCrypto(null, chain, null, null);
 
             appearance.Acro6Layers = true;
-            appearance.Layer2Font = iTextSharp0.text.FontFactory.GetFont("Helvetica", fontSize);
+            appearance.Layer2Font = iTextSharp.text.FontFactory.GetFont("Helvetica", fontSize);
 
             if (signatureMessage != null) appearance.Layer2Text = signatureMessage;
 
@@ -319,20 +319,20 @@ namespace PadesSignerLib
             // The SubFilter decides the format. CAdES detached is used when cades is true,
             // otherwise PKCS#7 detached. The same flag is passed to the signer below so that the
             // dictionary and the CMS agree.
-            PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, cades ? (new PdfName("ETSI.CAdES.detached")) : PdfName.ADBE_PKCS7_DETACHED);
+            PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, cades ? (new PdfName("ETSI.CAdES.detached")) : PdfName.AdbePkcs7Detached);
             dic.Date = new PdfDate(appearance.SignDate);
 
             // /Name is taken from the CN of the signer certificate. If the subject has no CN, the
             // field is empty.
-            dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+            dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
             if (appearance.Reason != null) dic.Reason = appearance.Reason;
             if (appearance.Location != null) dic.Location = appearance.Location;
             appearance.CryptoDictionary = dic;
 
-            Dictionary<PdfName, int> exc = new Dictionary<PdfName, int>();
+            System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
             // The value is in bytes of the written file. Each signature byte becomes two hex
             // digits, plus the two angle brackets: 9000 * 2 + 2 = 18002.
-            exc[PdfName.CONTENTS] = SIGNATURESIZE * 2 + 2;
+            exc[PdfName.Contents] = SIGNATURESIZE * 2 + 2;
             appearance.PreClose(exc);
 
 
@@ -348,7 +348,7 @@ namespace PadesSignerLib
 
             // The range stream is every byte of the output except the reserved /Contents hole. It
             // is buffered completely in memory before signing.
-            Stream s = appearance.GetRangeStream();
+            Stream s = appearance.RangeStream;
             MemoryStream ss = new MemoryStream();
             byte[] buf = new byte[8192];
             int n;
@@ -367,7 +367,7 @@ namespace PadesSignerLib
             System.Array.Copy(content, 0, paddedSig, 0, content.Length);
 
             PdfDictionary dic2 = new PdfDictionary();
-            dic2.Put(PdfName.CONTENTS, new PdfString(paddedSig).SetHexWriting(true));
+            dic2.Put(PdfName.Contents, new PdfString(paddedSig).SetHexWriting(true));
             // Close fills the hole and finishes writing to destinationStream. Neither stream is
             // disposed here.
             appearance.Close(dic2);

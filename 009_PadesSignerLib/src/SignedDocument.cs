@@ -21,6 +21,7 @@ using System.Collections;
 using System.IO;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.X509.Store;
+using Org.BouncyCastle.Utilities.Collections;
 using Org.BouncyCastle.X509;
 using System.Text;
 
@@ -102,7 +103,7 @@ namespace PadesSignerLib
             {
                 List<SignerData> signers = new List<SignerData>();
                 SignerInformationStore signerStore = this.signedData.GetSignerInfos();
-                ICollection c = signerStore.GetSigners();
+                ICollection<SignerInformation> c = signerStore.GetSigners();
                 foreach (SignerInformation signer in c)
                 {
                     signers.Add(new SignerData(signer, this.signedData));
@@ -134,8 +135,8 @@ namespace PadesSignerLib
                 X509CertStoreSelector certSelector = new X509CertStoreSelector();
                 // The lookup uses an empty selector, which matches every certificate in the CMS,
                 // not only the signers' ones.
-                IX509Store certStore = this.signedData.GetCertificates("Collection");
-                ICollection cs = certStore.GetMatches(certSelector);
+                IStore<X509Certificate> certStore = this.signedData.GetCertificates();
+                IEnumerable<X509Certificate> cs = certStore.EnumerateMatches(certSelector);
                 foreach (X509Certificate c in cs)
                 {
                     xcerts.Add(new System.Security.Cryptography.X509Certificates.X509Certificate(c.GetEncoded()));
@@ -196,9 +197,9 @@ namespace PadesSignerLib
             // recupero la lista dei firmatari
             SignerInformationStore signers = this.signedData.GetSignerInfos();
             // recupero la lista dei certificati
-            IX509Store certs = this.signedData.GetCertificates("Collection");
+            IStore<X509Certificate> certs = this.signedData.GetCertificates();
             // prendo i singoli firmatari
-            ICollection c = signers.GetSigners();
+            ICollection<SignerInformation> c = signers.GetSigners();
             bool toReturn = true;
             foreach (SignerInformation signer in c)
             {
@@ -227,7 +228,7 @@ namespace PadesSignerLib
 
             SignerInformationStore signers = this.signedData.GetSignerInfos();
             // recupero la lista dei certificati
-            IX509Store certs = this.signedData.GetCertificates("Collection");
+            IStore<X509Certificate> certs = this.signedData.GetCertificates();
             // The array is in store order, which is the same order as the Signers list. An index
             // outside the range throws.
             SignerInformation[] sigs = new SignerInformation[signers.Count];
@@ -260,8 +261,8 @@ namespace PadesSignerLib
             CmsSignedData cms = new CmsSignedData(new CmsProcessableByteArray(signedContent), this.signedDocument);
             SignerInformationStore signers = cms.GetSignerInfos();
             // recupero la lista dei certificati
-            IX509Store certs = cms.GetCertificates("Collection");
-            ICollection c = signers.GetSigners();
+            IStore<X509Certificate> certs = cms.GetCertificates();
+            ICollection<SignerInformation> c = signers.GetSigners();
             bool toReturn = true;
             foreach (SignerInformation signer in c)
             {
@@ -285,7 +286,7 @@ namespace PadesSignerLib
         /// The signer is matched by issuer and serial number only. This assumes the SignerID holds
         /// an issuer and serial, not a subject key identifier.
         /// </summary>
-        private static X509Certificate GetCertificate(SignerInformation signer, IX509Store cmsCertificates)
+        private static X509Certificate GetCertificate(SignerInformation signer, IStore<X509Certificate> cmsCertificates)
         {
             // prendo il certificato
             X509Certificate cert = null;
@@ -295,7 +296,7 @@ namespace PadesSignerLib
             selector.Issuer = ((X509CertStoreSelector)signer.SignerID).Issuer;
             selector.SerialNumber = ((X509CertStoreSelector)signer.SignerID).SerialNumber;
             // prendo i certificati corrispondenti al selettore
-            ICollection certCollection = cmsCertificates.GetMatches(selector);
+            ICollection<X509Certificate> certCollection = new List<X509Certificate>(cmsCertificates.EnumerateMatches(selector));
             // If several certificates match, only the first one found is returned. If none match,
             // the result is null.
             if (certCollection.Count > 0)

@@ -1,0 +1,183 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using AlgorithmManagerLayer;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Tsp;
+using Org.BouncyCastle.X509;
+using PAdesLTVCustom.TSAClients;
+using PadesSignerLib;
+using Xunit;
+using static OnlineSignerLocal.Tests.TestSupport;
+
+namespace OnlineSignerLocal.Tests.Pades
+{
+    /// <summary>
+    /// PAdES signing as PadesLibrary.Sign joins it, with the card stand-in's certificates, checked
+    /// by SignedDocument over the signed byte ranges and by poppler's pdfsig.
+    /// </summary>
+    [Collection(StandInsCollection.Name)]
+    public class PadesSignerTests
+    {
+        private const string SignSerial = "5A1B2C3D4E5F6071000000000A11";
+        private const string AuthSerial = "5A1B2C3D4E5F6071000000000A10";
+        private readonly StandIns _standIns;
+
+        public PadesSignerTests(StandIns standIns) => _standIns = standIns;
+
+        [Fact]
+        public void SignedPdfVerifiesOverItsByteRanges()
+        {
+            var pdf = Sign(timeStamp: false);
+            var document = SignedDocument.FromByteArray(Contents(pdf, out var signedBytes));
+
+            Assert.True(document.IsCades);
+            Assert.Equal(2, document.Certificates.Count);
+            Assert.True(document.Verify(signedBytes));
+            Assert.Contains("Signature is Valid.", PdfSig(pdf));
+        }
+
+        [Fact]
+        public void ChangedByteInTheSignedRangeFailsVerification()
+        {
+            var pdf = Sign(timeStamp: false);
+            var document = SignedDocument.FromByteArray(Contents(pdf, out var signedBytes));
+
+            signedBytes[signedBytes.Length / 2] ^= 1;
+
+            Assert.False(document.Verify(signedBytes));
+        }
+
+        [Fact]
+        public void TimeStampedSignerCarriesTokenOverItsSignature()
+        {
+            var pdf = Sign(timeStamp: true);
+            var document = SignedDocument.FromByteArray(Contents(pdf, out var signedBytes));
+            Assert.True(document.Verify(signedBytes));
+
+            var signer = new CmsSignedData(document.ToByteArray()).GetSignerInfos().GetSigners()[0];
+            var attribute = signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken];
+            var token = new TimeStampToken(new CmsSignedData(attribute.AttrValues[0].GetEncoded()));
+            token.Validate(new X509CertificateParser().ReadCertificate(PkiCert("tsa").RawData));
+            Assert.Equal(SHA256.Create().ComputeHash(signer.GetSignature()), token.TimeStampInfo.GetMessageImprintDigest());
+            Assert.Contains("Signature is Valid.", PdfSig(pdf));
+        }
+
+        [Theory]
+        [InlineData("DER")]
+        [InlineData("PEM")]
+        [InlineData("Base64")]
+        public void FromByteArrayReadsEachEncoding(string encoding)
+        {
+            var dir = NewTempDir();
+            File.WriteAllText(Path.Combine(dir, "data.txt"), "content");
+            OpenSsl($"cms -sign -binary -in data.txt -signer {PkiFile("sign.crt")} -inkey {PkiFile("sign.key")} -outform DER -out cms.der", dir);
+            var der = File.ReadAllBytes(Path.Combine(dir, "cms.der"));
+            var base64 = Convert.ToBase64String(der);
+            var input = encoding == "DER" ? der
+                : Encoding.ASCII.GetBytes(encoding == "PEM" ? $"-----BEGIN CMS-----\n{base64}\n-----END CMS-----\n" : base64);
+
+            var document = SignedDocument.FromByteArray(input);
+
+            Assert.Equal(1, document.SignersCount);
+            Assert.True(document.Verify(Encoding.ASCII.GetBytes("content")));
+        }
+
+        [Fact]
+        public void FromByteArrayRejectsWhatIsNoCms()
+        {
+            var e = Assert.Throws<Exception>(() => SignedDocument.FromByteArray(Encoding.ASCII.GetBytes("no cms")));
+            Assert.Equal("invalid CMS", e.Message);
+        }
+
+        /// <summary>
+        /// The settings and the algorithm choice of PadesSigner and PadesLibrary.Sign.
+        /// </summary>
+        private byte[] Sign(bool timeStamp)
+        {
+            var signCert = FromStore(SignSerial);
+            AlgorithmManager.DetermineAlgorithmType(signCert);
+            var signer = new X509Certificate2Signature(signCert, "SHA-256");
+            var digitalSigner = timeStamp
+                ? new CustomDigitalSigner(signer, new EimzaTsaClient(_standIns.TsaUrl.ToString(), FromStore(AuthSerial)))
+                : new CustomDigitalSigner(signer);
+            var pdfSigner = new CustomPdfSigner(digitalSigner)
+            {
+                AddCACertificate = true,
+                SignatureContact = "OnlineSigner V2",
+                SignatureOnPage = 1,
+                SignaturePositionLowerLeftX = -1,
+                SignaturePositionLowerLeftY = -1,
+                SignaturePositionUpperRightX = -1,
+                SignaturePositionUpperRightY = -1,
+                FontSize = 10f,
+                SignatureVisible = false
+            };
+            using (var input = new MemoryStream(MakePdf()))
+            using (var output = new MemoryStream())
+            {
+                pdfSigner.Sign(input, output);
+                return output.ToArray();
+            }
+        }
+
+        private static X509Certificate2 FromStore(string serial)
+        {
+            var store = new X509Store();
+            store.Open(OpenFlags.ReadOnly);
+            try
+            {
+                return store.Certificates.Find(X509FindType.FindBySerialNumber, serial, false)[0];
+            }
+            finally
+            {
+                store.Close();
+            }
+        }
+
+        private static byte[] MakePdf()
+        {
+            using (var stream = new MemoryStream())
+            {
+                var document = new Document();
+                PdfWriter.GetInstance(document, stream);
+                document.Open();
+                document.Add(new Paragraph("A document to sign."));
+                document.Close();
+                return stream.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// The signature's /Contents, and the bytes that its /ByteRange covers.
+        /// </summary>
+        private static byte[] Contents(byte[] pdf, out byte[] signedBytes)
+        {
+            var fields = new PdfReader(pdf).AcroFields;
+            var signature = fields.GetSignatureDictionary(fields.GetSignatureNames()[0]);
+            var range = signature.GetAsArray(PdfName.Byterange).ArrayList.Select(n => ((PdfNumber)n).IntValue).ToArray();
+            signedBytes = pdf.Skip(range[0]).Take(range[1]).Concat(pdf.Skip(range[2]).Take(range[3])).ToArray();
+            return signature.GetAsString(PdfName.Contents).GetOriginalBytes();
+        }
+
+        private static string PdfSig(byte[] pdf)
+        {
+            var file = Path.Combine(NewTempDir(), "signed.pdf");
+            File.WriteAllBytes(file, pdf);
+            var psi = new ProcessStartInfo("pdfsig", $"\"{file}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(psi))
+            {
+                var output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
