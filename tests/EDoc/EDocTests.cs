@@ -1,0 +1,238 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+using AlgorithmManagerLayer;
+using DorreTor.eDocLib;
+using Newtonsoft.Json;
+using Xunit;
+using static OnlineSignerLocal.Tests.TestSupport;
+
+namespace OnlineSignerLocal.Tests.EDoc
+{
+    /// <summary>
+    /// eDoc containers through the calls that EdocLibrary and EdocManager make, signed with the
+    /// card stand-in's certificates and time-stamped by the time-stamp server stand-in.
+    /// </summary>
+    [Collection(StandInsCollection.Name)]
+    public class EDocTests
+    {
+        static readonly X509Certificate2 SignCertificate = FromStore("5A1B2C3D4E5F6071000000000A11");
+        static readonly X509Certificate2 AuthCertificate = FromStore("5A1B2C3D4E5F6071000000000A10");
+        static readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>
+        {
+            ["contract.txt"] = Encoding.UTF8.GetBytes("The parties agree."),
+            ["qərar 1.pdf"] = Encoding.UTF8.GetBytes("%PDF-1.4 not really")
+        };
+
+        private readonly StandIns _standIns;
+
+        public EDocTests(StandIns standIns) => _standIns = standIns;
+
+        static X509Certificate2 FromStore(string serial)
+        {
+            var store = new X509Store();
+            store.Open(OpenFlags.ReadOnly);
+            return store.Certificates.Find(X509FindType.FindBySerialNumber, serial, false)[0];
+        }
+
+        /// <summary>
+        /// As EdocSigner and EdocManager.Sign: the algorithm from the certificate, then a stored
+        /// container opened (or the files added to a new one), then Sign and GetEdocBytes.
+        /// </summary>
+        static byte[] SignAsManagerDoes(byte[] edoc, string timeStampUrl = null)
+        {
+            AlgorithmManager.DetermineAlgorithmType(SignCertificate);
+            var library = new DorreTor.eDocLib.EDoc(new OpenXMLFileProvider());
+            if (edoc != null)
+                library.Open(edoc);
+            else if (Files.Any(file => !library.AddFile(file.Value, file.Key)))
+                throw new EDocException(EDocMessages.Sign_InvalidFile);
+            var result = library.Sign(new SignatureOptions
+            {
+                SigningCertificate = SignCertificate,
+                TsaCertificate = AuthCertificate,
+                Level = timeStampUrl == null ? SignatureLevel.BES : SignatureLevel.BEST
+            }, new SignatureProperties(SignatureType.General), timeStampUrl: timeStampUrl);
+            Assert.True(result.Status == ActionStatus.Success, result.ToString());
+            return library.GetEdocBytes();
+        }
+
+        /// <summary>
+        /// As EdocManager.VerifyAll: the report's XML to JSON to the DTO shape of the Model.
+        /// </summary>
+        static Verification VerifyAsManagerDoes(byte[] edoc)
+        {
+            var library = new DorreTor.eDocLib.EDoc(new OpenXMLFileProvider());
+            library.Open(edoc);
+            var xml = library.VerifyAll().ToXml();
+            var json = JsonConvert.SerializeXNode(XDocument.Parse(xml.InnerXml).Element("eDocVerification"));
+            return JsonConvert.DeserializeObject<Root>(json).EdocVerification;
+        }
+
+        static IEnumerable<string> Invalid(ActionNode signature) =>
+            signature.ActionBase.Where(check => check.Result.Status == "INVALID").Select(check => check.Id + " " + check.Object);
+
+        static byte[] ChangeEntry(byte[] edoc, string entryName, Func<byte[], byte[]> change)
+        {
+            var stream = new MemoryStream();
+            stream.Write(edoc, 0, edoc.Length);
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Update, true))
+            {
+                var entry = zip.GetEntry(entryName);
+                var bytes = new MemoryStream();
+                using (var read = entry.Open())
+                    read.CopyTo(bytes);
+                entry.Delete();
+                var changed = change(bytes.ToArray());
+                using (var write = zip.CreateEntry(entryName).Open())
+                    write.Write(changed, 0, changed.Length);
+            }
+            return stream.ToArray();
+        }
+
+        [Fact]
+        public void SignedFilesVerifyValidAndComeBackUnchanged()
+        {
+            var edoc = SignAsManagerDoes(null);
+
+            var report = VerifyAsManagerDoes(edoc);
+            Assert.Equal("VALID", report.Result.Status);
+            var signature = Assert.Single(report.Details.ActionBase);
+            Assert.Equal("S1", signature.Object);
+            Assert.Equal(new[] { "SignatureValue", "SigningCertificate", "SignedProperties", "FileDigest", "FileDigest" },
+                signature.ActionBase.Select(check => check.Id));
+            Assert.Empty(Invalid(signature));
+
+            var library = new DorreTor.eDocLib.EDoc(new OpenXMLFileProvider());
+            library.Open(edoc);
+            Assert.Equal(Files, library.GetFiles().ToDictionary(file => file.Name, file => file.Bytes));
+        }
+
+        [Fact]
+        public void SecondSignatureWithTimeStampVerifiesValid()
+        {
+            var edoc = SignAsManagerDoes(SignAsManagerDoes(null), _standIns.TsaUrl.ToString());
+
+            var report = VerifyAsManagerDoes(edoc);
+            Assert.True(report.Result.Status == "VALID", report.Result.Message);
+            Assert.Equal(new[] { "S1", "S2" }, report.Details.ActionBase.Select(signature => signature.Object));
+            Assert.DoesNotContain(report.Details.ActionBase[0].ActionBase, check => check.Id.StartsWith("TimeStamp"));
+            Assert.Equal(new[] { "TimeStampImprint", "TimeStampSignature" },
+                report.Details.ActionBase[1].ActionBase.Select(check => check.Id).Where(id => id.StartsWith("TimeStamp")));
+            Assert.Empty(Invalid(report.Details.ActionBase[1]));
+        }
+
+        [Fact]
+        public void ChangedFileMakesTheContainerInvalidAndIsNamed()
+        {
+            var edoc = ChangeEntry(SignAsManagerDoes(null), "files/contract.txt", bytes => bytes.Concat(new byte[] { 0 }).ToArray());
+
+            var report = VerifyAsManagerDoes(edoc);
+            Assert.Equal("INVALID", report.Result.Status);
+            Assert.Contains("S1 FileDigest contract.txt", report.Result.Message);
+            Assert.Equal(new[] { "FileDigest contract.txt" }, Invalid(report.Details.ActionBase[0]));
+        }
+
+        [Theory]
+        [InlineData("SignatureValue", new[] { "SignatureValue S2", "TimeStampImprint S2" })]
+        [InlineData("SigningTime", new[] { "SignedProperties S2" })]
+        [InlineData("EncapsulatedTimeStamp", new[] { "TimeStampSignature S2" })]
+        public void ChangedSignatureFailsTheChecksOverTheChangedPart(string element, string[] failedChecks)
+        {
+            var edoc = SignAsManagerDoes(SignAsManagerDoes(null), _standIns.TsaUrl.ToString());
+            edoc = ChangeEntry(edoc, "signatures/signature2.xml", bytes =>
+            {
+                var doc = new XmlDocument { PreserveWhitespace = true };
+                doc.LoadXml(Encoding.UTF8.GetString(bytes));
+                var node = doc.GetElementsByTagName(element, "*")[0];
+                var value = element == "SigningTime" ? null : Convert.FromBase64String(node.InnerText);
+                if (value != null)
+                    value[value.Length - 1] ^= 1;
+                node.InnerText = value == null ? "2000-01-01T00:00:00Z" : Convert.ToBase64String(value);
+                return Encoding.UTF8.GetBytes(doc.OuterXml);
+            });
+
+            var report = VerifyAsManagerDoes(edoc);
+            Assert.Equal("INVALID", report.Result.Status);
+            Assert.Empty(Invalid(report.Details.ActionBase[0]));
+            Assert.Equal(failedChecks, Invalid(report.Details.ActionBase[1]));
+        }
+
+        [Fact]
+        public void AddFileRefusesWhatCannotGoIn()
+        {
+            var library = new DorreTor.eDocLib.EDoc(new OpenXMLFileProvider());
+            Assert.True(library.AddFile(new byte[1], "a.txt"));
+            Assert.False(library.AddFile(new byte[1], "A.TXT"));
+            Assert.False(library.AddFile(new byte[1], ""));
+            Assert.False(library.AddFile(new byte[1], ".."));
+            Assert.False(library.AddFile(new byte[1], "../b.txt"));
+            Assert.False(library.AddFile(new byte[1], "dir\\b.txt"));
+
+            library.Open(SignAsManagerDoes(null));
+            Assert.False(library.AddFile(new byte[1], "b.txt"));
+        }
+
+        [Fact]
+        public void UnreachableTimeStampServerLeavesTheContainerUnsigned()
+        {
+            AlgorithmManager.DetermineAlgorithmType(SignCertificate);
+            var library = new DorreTor.eDocLib.EDoc(new OpenXMLFileProvider());
+            library.AddFile(new byte[1], "a.txt");
+
+            var result = library.Sign(new SignatureOptions { SigningCertificate = SignCertificate, Level = SignatureLevel.BEST },
+                new SignatureProperties(SignatureType.General), "http://127.0.0.1:1/");
+
+            Assert.Equal(ActionStatus.Error, result.Status);
+            Assert.Empty(library.GetSignatures());
+        }
+
+        [Fact]
+        public void OpenRefusesWhatIsNotAContainer()
+        {
+            var library = new DorreTor.eDocLib.EDoc(new OpenXMLFileProvider());
+            Assert.Throws<EDocException>(() => library.Open(Encoding.UTF8.GetBytes("not a zip")));
+        }
+
+        [Fact]
+        public void PrivateKeyIsUsableOnlyWhenTheCertificateHasOne()
+        {
+            Assert.True(SignatureHelper.GetCertificatePrivateKeyTwo(SignCertificate));
+            Assert.False(SignatureHelper.GetCertificatePrivateKeyTwo(PkiCert("ca")));
+        }
+
+        // The Model's DTO shape (EdocVerificationRootDto and below), with its JSON names.
+        class Root { public Verification EdocVerification { get; set; } }
+
+        class Verification
+        {
+            public Result Result { get; set; }
+            public string VerificationTime { get; set; }
+            public Details Details { get; set; }
+        }
+
+        class Details { [JsonProperty("action")] public List<ActionNode> ActionBase { get; set; } }
+
+        class ActionNode
+        {
+            [JsonProperty("@id")] public string Id { get; set; }
+            [JsonProperty("@object")] public string Object { get; set; }
+            public string VerificationTime { get; set; }
+            public Result Result { get; set; }
+            public List<ActionNode> Action { get; set; }
+            [JsonProperty("action")] public List<ActionNode> ActionBase { get; set; }
+        }
+
+        class Result
+        {
+            [JsonProperty("@status")] public string Status { get; set; }
+            [JsonProperty("@message")] public string Message { get; set; }
+        }
+    }
+}
