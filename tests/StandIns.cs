@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -10,7 +12,7 @@ using static OnlineSignerLocal.Tests.TestSupport;
 namespace OnlineSignerLocal.Tests
 {
     /// <summary>
-    /// Starts the stand-ins of stubs/ for a test collection, each on a free loopback port: the
+    /// Starts the stand-ins of stubs/ for a test collection, each on a loopback port: the
     /// time-stamp server and the OCSP responder over the test CA's index; more on request.
     /// </summary>
     public sealed class StandIns : IDisposable
@@ -22,7 +24,9 @@ namespace OnlineSignerLocal.Tests
 
         public StandIns()
         {
-            TsaUrl = Start("python3", $"{RepoFile("stubs/tsa/tsa-server.py")} 0", p => p.StandardOutput.ReadLine());
+            // where the test configuration (tests/App.config) names it for the services
+            var tsaPort = new Uri(((NameValueCollection)ConfigurationManager.GetSection("HostConfiguration"))["Default OnlineSigner Test Root CA"]).Port;
+            TsaUrl = Start("python3", $"{RepoFile("stubs/tsa/tsa-server.py")} {tsaPort}", p => p.StandardOutput.ReadLine());
             OcspUrl = StartOcsp(PkiFile("index.txt"));
         }
 

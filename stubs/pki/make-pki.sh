@@ -17,6 +17,7 @@ SIGN_POLICY=1.3.6.1.4.1.57264.1.1
 SUBJECT="/C=AZ/O=OnlineSigner Test/CN=Test Person/serialNumber=TP0001"
 AUTH_SERIAL=5A1B2C3D4E5F6071000000000A10
 SIGN_SERIAL=5A1B2C3D4E5F6071000000000A11
+ROOT_SKI=5A1B2C3D4E5F60718293A4B5C6D7E8F9A0B1C2D3
 mkdir -p "$PKI"
 exec 9>"$PKI/.lock"
 flock 9
@@ -40,7 +41,9 @@ case "${1:-}" in
   unrevoke) revoke_state V; echo "valid $SIGN_SERIAL"; exit 0;;
 esac
 
-if [ ! -f "$PKI/tsa.crt" ]; then
+# a PKI made by an earlier version of this script (another root key identifier) is made again
+if [ ! -f "$PKI/tsa.crt" ] || ! openssl x509 -in "$PKI/ca.crt" -noout -ext subjectKeyIdentifier 2>/dev/null \
+    | tr -d ' :\n' | grep -qi "$ROOT_SKI"; then
   cd "$PKI"
   rm -f index.txt* serial*
   : > index.txt
@@ -72,7 +75,8 @@ CN = unused
 [root]
 basicConstraints = critical,CA:TRUE
 keyUsage = critical,keyCertSign,cRLSign
-subjectKeyIdentifier = hash
+# fixed, so that the host's SupportedSignFormatsConfiguration can name this root
+subjectKeyIdentifier = $ROOT_SKI
 [sign]
 basicConstraints = CA:FALSE
 keyUsage = critical,nonRepudiation
@@ -128,7 +132,6 @@ CNF
     openssl pkcs12 -export -in $n.crt -inkey $n.key -out $n.pfx -passout pass:$PASS \
       -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
   done
-  openssl x509 -in ca.crt -noout -ext subjectKeyIdentifier | tail -1 | tr -d ' :' | tr 'A-F' 'a-f' > root.ski
   # a PKI made again replaces the earlier one in the stores
   rm -f "$PKI/installed"
 fi

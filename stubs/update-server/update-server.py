@@ -2,8 +2,9 @@
 """Stand-in for the update server (test use only): a plain HTTP file server on 127.0.0.1.
 
     update-server.py prepare FOLDER VERSION FILE...   fills FOLDER with the version file (version.v)
-        and the update folder (update/) holding the files and their list (update.udp: root
-        with releasedate, one child per file with name, type and checksum = Base64 MD5)
+        and the update folder (update/) holding the files, the version file and their list
+        (update.udp: root with releasedate, one child per file with name, type and checksum =
+        Base64 MD5)
     update-server.py serve FOLDER [PORT]               serves FOLDER (port 8890; 0 picks a free
         one; prints its URL)
 """
@@ -24,7 +25,7 @@ def prepare(folder, version, files):
     with open(os.path.join(folder, "version.v"), "w") as f:
         f.write(version)
     lines = ['<udp releasedate=%s>' % quoteattr(datetime.date.today().isoformat())]
-    for path in files:
+    for path in files + [os.path.join(folder, "version.v")]:
         shutil.copy(path, update)
         name, ext = os.path.splitext(os.path.basename(path))
         with open(path, "rb") as f:

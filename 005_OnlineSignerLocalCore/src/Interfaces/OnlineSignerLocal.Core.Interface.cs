@@ -23,7 +23,16 @@ namespace OnlineSignerLocal.Core.Interfaces
     }
     public interface IPadesLibrary
     {
+        /// <summary>
+        /// Keeps the PDF that GetFiles and VerifyAll work on, as IEdocLibrary.Open does.
+        /// </summary>
+        void Open(byte[] pdfFile);
         System.Collections.Generic.List<OnlineSignerLocal.Model.DTOs.FileDetailDto> GetFiles();
+        /// <summary>
+        /// The verification of every signature of the opened PDF, as XML rooted at
+        /// padesVerification in the shape of the eDoc verification.
+        /// </summary>
+        System.Xml.XmlDocument VerifyAll();
         /// <summary>
         /// Signs one file with two certificates, one for signing and one for authentication. When
         /// timeStampUrl is left at null, no timestamp server is passed.

@@ -98,12 +98,12 @@ namespace OnlineSignerLocal.Core.Logics
             var result = false;
             if (issuers.Any(item => x509Certificate2.Issuer.Contains(item)))
             {
-                x509Certificate2.Extensions.ForEach(extension =>
+                x509Certificate2.Extensions.ForEach<X509Extension>(extension =>
                 {
                     if (extension.Oid.Value == ConfigHelper.Instance
                         .GetAppSetting(Constants.SectionNames.HostConfiguration, Constants.KeyNames.ExtensionOid))
                     {
-                        ((X509EnhancedKeyUsageExtension)extension).EnhancedKeyUsages.ForEach(usages =>
+                        ((X509EnhancedKeyUsageExtension)extension).EnhancedKeyUsages.ForEach<System.Security.Cryptography.Oid>(usages =>
                         {
                             if (usages.Value == clientAuthenticationPolicyOid)
                                 result = true;

@@ -53,28 +53,28 @@ namespace OnlineSignerLocal.Core.Logics
 
             var certificatesDto = certificateHelper.ReadCertificatesBySignCertificate(input.SignCertificateSerialNumber);
 
-            // An unknown serial number yields a BadRequest result instead of an exception.
+            // An unknown serial number yields a VALIDATION result instead of an exception.
             if (certificatesDto == null)
                 return new LogicResult<SignOutput>
                 {
                     Error = new Error
                     {
-                        HttpStatusCode = HttpStatusCodes.BadRequest,
-                        StatusCode = StatusCodes.CertNotFound,
+                        HttpStatusCode = HttpStatusCodes.VALIDATION,
+                        StatusCode = StatusCodes.CertificatesNotFound,
                         Message = Resource.CERTNOTFOUND
                     }
                 };
 
-            // The result is not used below, so signing does not depend on the detected algorithm.
-            var algorithmType = DetermineAlgorithmType(certificatesDto.SignCertificateFromStore);
+            // Sets the digest and signature algorithms that the signing below follows.
+            DetermineAlgorithmType(certificatesDto.SignCertificateFromStore);
 
-            // No TSA name means no timestamp URL. For EimzaTsaClient the setting key is the client
+            // No TSA name means no timestamp URL. For the Default client the setting key is the client
             // name, a space and the auth certificate issuer's simple name, so each issuer can have
             // its own URL; any other name is used directly as the key.
             var timeStampUrl = input.TsaClientName == null
                 ? null
-                : input.TsaClientName == TsaClients.EimzaTsaClient.ToString()
-                ? (configHelper ?? ConfigHelper.Instance).GetAppSetting(Constants.SectionNames.HostConfiguration, TsaClients.EimzaTsaClient.ToString() + " " + certificatesDto.AuthCertificateFromStore.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, true))
+                : input.TsaClientName == TsaClients.Default.ToString()
+                ? (configHelper ?? ConfigHelper.Instance).GetAppSetting(Constants.SectionNames.HostConfiguration, TsaClients.Default.ToString() + " " + certificatesDto.AuthCertificateFromStore.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, true))
                 : (configHelper ?? ConfigHelper.Instance).GetAppSetting(Constants.SectionNames.HostConfiguration, input.TsaClientName);
 
             var signFilesDto = edocManager.Sign(input.Files, certificatesDto.SignCertificateFromStore, certificatesDto.AuthCertificateFromStore, timeStampUrl);

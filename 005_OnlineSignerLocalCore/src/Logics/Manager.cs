@@ -57,14 +57,15 @@ namespace OnlineSignerLocal.Core.Logics
             // become part of the issuer name.
             var splittedIssuers = issuers.Split(',');
 
-            LoggerFormat.StoreLogs("Get Certificates : From Issuer in config", LogLevel.Debug);
+            LoggerFormat.StoreLogs("Get Certificates : From Issuer in config", LogLevel.DEBUG);
             X509Certificate2Collection colSignCertificates = new X509Certificate2Collection();
             // Each issuer's matches are added separately, so a certificate matching two issuers
             // appears twice in the list.
+            // The signing policy is checked by IsSignCertificate below; Find(FindByApplicationPolicy)
+            // is not used here because Mono's keeps only certificates without extensions.
             splittedIssuers.ForEach(item =>
             {
                 colSignCertificates.AddRange(store.Certificates
-               .Find(X509FindType.FindByApplicationPolicy, clientSignPolicyOid, false)
                .Find(X509FindType.FindByIssuerName, item, false));
 
             });
@@ -105,7 +106,7 @@ namespace OnlineSignerLocal.Core.Logics
                     {
                         // A failure on one certificate is logged and skipped so the rest still get
                         // listed.
-                        LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Error);
+                        LoggerFormat.StoreLogs(ex.ToString(), LogLevel.ERROR);
 
                         continue;
                     }
@@ -131,14 +132,14 @@ namespace OnlineSignerLocal.Core.Logics
             var result = false;
             if (issuers.Any(item => x509Certificate2.Issuer.Contains(item)))
             {
-                x509Certificate2.Extensions.ForEach(extension =>
+                x509Certificate2.Extensions.ForEach<X509Extension>(extension =>
                 {
                     // Assumes the configured extension OID names an enhanced key usage extension;
                     // the cast throws otherwise.
                     if (extension.Oid.Value == ConfigHelper.Instance
                         .GetAppSetting(Constants.SectionNames.HostConfiguration, Constants.KeyNames.ExtensionOid))
                     {
-                        ((X509EnhancedKeyUsageExtension)extension).EnhancedKeyUsages.ForEach(usages =>
+                        ((X509EnhancedKeyUsageExtension)extension).EnhancedKeyUsages.ForEach<System.Security.Cryptography.Oid>(usages =>
                         {
                             if (usages.Value == clientSignPolicyOid)
                                 result = true;

@@ -1,8 +1,10 @@
+using Newtonsoft.Json;
 using OnlineSignerLocal.Core.Interfaces;
 using OnlineSignerLocal.Model.DTOs;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Xml.Linq;
 
 namespace OnlineSignerLocal.Core.Logics
 {
@@ -20,7 +22,7 @@ namespace OnlineSignerLocal.Core.Logics
 
         public List<FileDetailDto> GetFiles(byte[] bytes)
         {
-            // PadesLibrary.GetFiles returns null, so with the default library this Select throws.
+            _pades.Open(bytes);
             return _pades.GetFiles().Select(item => new FileDetailDto { Name = item.Name, RawData = item.RawData }).ToList();
         }
 
@@ -39,8 +41,13 @@ namespace OnlineSignerLocal.Core.Logics
 
         public PadesVerificationMappedDto VerifyAll(byte[] bytes)
         {
-            // Always null, so the verify output for PAdES has no result.
-            return null;
+            _pades.Open(bytes);
+
+            // As for eDoc, the verification XML becomes JSON; without its root element it binds
+            // to the verification DTO, which converts to the mapped PAdES result.
+            var jsonXML = JsonConvert.SerializeXNode(XDocument.Parse(_pades.VerifyAll().InnerXml).Element(PADES_VERIFICATION_ELEMENT), Formatting.None, true);
+
+            return JsonConvert.DeserializeObject<EdocVerificationDto>(jsonXML);
         }
     }
 }

@@ -56,21 +56,21 @@ namespace OnlineSignerLocal.Core.Logics
                 {
                     Error = new Error
                     {
-                        HttpStatusCode = HttpStatusCodes.BadRequest,
-                        StatusCode = StatusCodes.CertNotFound,
+                        HttpStatusCode = HttpStatusCodes.VALIDATION,
+                        StatusCode = StatusCodes.CertificatesNotFound,
                         Message = Resource.CERTNOTFOUND
                     }
                 };
 
-            // The value is not used below, so it has no effect on signing.
-            var algorithmType = DetermineAlgorithmType(certificatesDto.SignCertificateFromStore);
+            // Sets the algorithm that the time-stamp imprint below follows.
+            DetermineAlgorithmType(certificatesDto.SignCertificateFromStore);
 
             // The timestamp URL lookup is the same as in EdocSigner: null without a TSA name, and
-            // a per-issuer key for EimzaTsaClient.
+            // a per-issuer key for the Default client.
             var timeStampUrl = input.TsaClientName == null
                 ? null
-                : input.TsaClientName == TsaClients.EimzaTsaClient.ToString()
-                ? (configHelper ?? ConfigHelper.Instance).GetAppSetting(Constants.SectionNames.HostConfiguration, TsaClients.EimzaTsaClient.ToString() + " " + certificatesDto.AuthCertificateFromStore.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, true))
+                : input.TsaClientName == TsaClients.Default.ToString()
+                ? (configHelper ?? ConfigHelper.Instance).GetAppSetting(Constants.SectionNames.HostConfiguration, TsaClients.Default.ToString() + " " + certificatesDto.AuthCertificateFromStore.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, true))
                 : (configHelper ?? ConfigHelper.Instance).GetAppSetting(Constants.SectionNames.HostConfiguration, input.TsaClientName);
 
             var signFilesDto = padesManager.Sign(input.Files, certificatesDto.SignCertificateFromStore, certificatesDto.AuthCertificateFromStore, timeStampUrl);
@@ -89,7 +89,7 @@ namespace OnlineSignerLocal.Core.Logics
         }
 
         /// <summary>
-        /// With the default manager the files call throws, because the library returns null.
+        /// The files of a PAdES document are the signed PDF itself.
         /// </summary>
         public LogicResult<FilesOutput> GetFiles(PadesFilesInput input, IPadesManager padesManager = null)
         {

@@ -46,15 +46,15 @@ namespace OnlineSignerLocal.Service.Services.EdocSignerService
             try
             {
                 // Shares the busy flag with SignerService and PAdES signing, so any of those in
-                // progress makes this return BadRequest with IsInProgress.
+                // progress makes this return VALIDATION with IsInProcess.
                 if (SignerService.Instance.IsInProcess)
                 {
                     return new LogicResult<SignOutput>
                     {
                         Error = new Common.Error
                         {
-                            HttpStatusCode = Common.Enums.HttpStatusCodes.BadRequest,
-                            StatusCode = Common.Enums.StatusCodes.IsInProgress,
+                            HttpStatusCode = Common.Enums.HttpStatusCodes.VALIDATION,
+                            StatusCode = Common.Enums.StatusCodes.IsInProcess,
                             Message = Resource.ISINPROGRESS
                         }
                     };
@@ -77,12 +77,12 @@ namespace OnlineSignerLocal.Service.Services.EdocSignerService
                 // Resets the shared flag when signing throws; without this, every later sign and
                 // certificate read request would be refused as busy.
                 SignerService.Instance.IsInProcess = false;
-                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Fatal);
+                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.FATAL);
                 return new LogicResult<SignOutput>
                 {
                     Error = new Common.Error
                     {
-                        HttpStatusCode = Common.Enums.HttpStatusCodes.InternalServerError,
+                        HttpStatusCode = Common.Enums.HttpStatusCodes.INTERNAL,
                         StatusCode = Common.Enums.StatusCodes.UnknownError,
                         Message = Resource.UNKNOWNERROR
                     }
@@ -107,12 +107,12 @@ namespace OnlineSignerLocal.Service.Services.EdocSignerService
             }
             catch (Exception ex)
             {
-                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Fatal);
+                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.FATAL);
                 return new LogicResult<FilesOutput>
                 {
                     Error = new Common.Error
                     {
-                        HttpStatusCode = Common.Enums.HttpStatusCodes.InternalServerError,
+                        HttpStatusCode = Common.Enums.HttpStatusCodes.INTERNAL,
                         StatusCode = Common.Enums.StatusCodes.UnknownError,
                         Message = Resource.UNKNOWNERROR
                     }
@@ -134,12 +134,12 @@ namespace OnlineSignerLocal.Service.Services.EdocSignerService
             }
             catch (Exception ex)
             {
-                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Fatal);
+                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.FATAL);
                 return new LogicResult<EdocVerifyOutput>
                 {
                     Error = new Common.Error
                     {
-                        HttpStatusCode = Common.Enums.HttpStatusCodes.InternalServerError,
+                        HttpStatusCode = Common.Enums.HttpStatusCodes.INTERNAL,
                         StatusCode = Common.Enums.StatusCodes.UnknownError,
                         Message = Resource.UNKNOWNERROR
                     }

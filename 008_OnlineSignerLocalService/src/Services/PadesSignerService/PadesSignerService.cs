@@ -52,8 +52,8 @@ namespace OnlineSignerLocal.Service.Services.PadesSignerService
                     {
                         Error = new Common.Error
                         {
-                            HttpStatusCode = Common.Enums.HttpStatusCodes.BadRequest,
-                            StatusCode = Common.Enums.StatusCodes.IsInProgress,
+                            HttpStatusCode = Common.Enums.HttpStatusCodes.VALIDATION,
+                            StatusCode = Common.Enums.StatusCodes.IsInProcess,
                             Message = Resource.ISINPROGRESS
                         }
                     };
@@ -76,12 +76,12 @@ namespace OnlineSignerLocal.Service.Services.PadesSignerService
                 // Resets the shared flag when signing throws, so one failed signature does not
                 // leave all services reporting busy.
                 SignerService.Instance.IsInProcess = false;
-                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Fatal);
+                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.FATAL);
                 return new LogicResult<PadesSignOutput>
                 {
                     Error = new Common.Error
                     {
-                        HttpStatusCode = Common.Enums.HttpStatusCodes.InternalServerError,
+                        HttpStatusCode = Common.Enums.HttpStatusCodes.INTERNAL,
                         StatusCode = Common.Enums.StatusCodes.UnknownError,
                         Message = Resource.UNKNOWNERROR
                     }
@@ -103,12 +103,12 @@ namespace OnlineSignerLocal.Service.Services.PadesSignerService
             }
             catch (Exception ex)
             {
-                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Fatal);
+                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.FATAL);
                 return new LogicResult<FilesOutput>
                 {
                     Error = new Common.Error
                     {
-                        HttpStatusCode = Common.Enums.HttpStatusCodes.InternalServerError,
+                        HttpStatusCode = Common.Enums.HttpStatusCodes.INTERNAL,
                         StatusCode = Common.Enums.StatusCodes.UnknownError,
                         Message = Resource.UNKNOWNERROR
                     }

@@ -53,12 +53,12 @@ namespace OnlineSignerLocal.Service.Services.Signer
             {
                 // Any exception is logged in full and turned into a generic error result, so
                 // callers always get a LogicResult rather than an exception.
-                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Fatal);
+                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.FATAL);
                 return new LogicResult<SignFormatsOutput>
                 {
                     Error = new Common.Error
                     {
-                        HttpStatusCode = Common.Enums.HttpStatusCodes.InternalServerError,
+                        HttpStatusCode = Common.Enums.HttpStatusCodes.INTERNAL,
                         StatusCode = Common.Enums.StatusCodes.UnknownError,
                         Message = Resource.UNKNOWNERROR
                     }
@@ -75,7 +75,7 @@ namespace OnlineSignerLocal.Service.Services.Signer
             try
             {
                 // This flag is the busy gate shared with the PAdES and container signing services.
-                // While any of them is running, callers get BadRequest with IsInProgress instead
+                // While any of them is running, callers get VALIDATION with IsInProcess instead
                 // of waiting.
                 if (IsInProcess)
                 {
@@ -83,8 +83,8 @@ namespace OnlineSignerLocal.Service.Services.Signer
                     {
                         Error = new Common.Error
                         {
-                            HttpStatusCode = Common.Enums.HttpStatusCodes.BadRequest,
-                            StatusCode = Common.Enums.StatusCodes.IsInProgress,
+                            HttpStatusCode = Common.Enums.HttpStatusCodes.VALIDATION,
+                            StatusCode = Common.Enums.StatusCodes.IsInProcess,
                             Message = Resource.ISINPROGRESS
                         }
                     };
@@ -101,7 +101,7 @@ namespace OnlineSignerLocal.Service.Services.Signer
                         // Only the first certificate's serial number is logged. The
                         // null-conditional chain means a missing output or an empty list logs a
                         // blank serial instead of throwing.
-                        LoggerFormat.StoreLogs("ReadCertificatesFromStore : First Certificate " + logic.Output?.Certificates?.FirstOrDefault()?.SerialNumber + " ", LogLevel.Debug);
+                        LoggerFormat.StoreLogs("ReadCertificatesFromStore : First Certificate " + logic.Output?.Certificates?.FirstOrDefault()?.SerialNumber + " ", LogLevel.DEBUG);
                         return logic;
                     }
                 }
@@ -111,12 +111,12 @@ namespace OnlineSignerLocal.Service.Services.Signer
                 // Clears the busy flag if the read throws; otherwise every later read and sign
                 // request would keep getting the busy error.
                 IsInProcess = false;
-                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Fatal);
+                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.FATAL);
                 return new LogicResult<ReadCertificatesFromStoreOutput>
                 {
                     Error = new Common.Error
                     {
-                        HttpStatusCode = Common.Enums.HttpStatusCodes.InternalServerError,
+                        HttpStatusCode = Common.Enums.HttpStatusCodes.INTERNAL,
                         StatusCode = Common.Enums.StatusCodes.UnknownError,
                         Message = Resource.UNKNOWNERROR
                     }
@@ -137,12 +137,12 @@ namespace OnlineSignerLocal.Service.Services.Signer
             }
             catch (Exception ex)
             {
-                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Fatal);
+                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.FATAL);
                 return new LogicResult<SignFormatsOutput>
                 {
                     Error = new Common.Error
                     {
-                        HttpStatusCode = Common.Enums.HttpStatusCodes.InternalServerError,
+                        HttpStatusCode = Common.Enums.HttpStatusCodes.INTERNAL,
                         StatusCode = Common.Enums.StatusCodes.UnknownError,
                         Message = Resource.UNKNOWNERROR
                     }
@@ -163,12 +163,12 @@ namespace OnlineSignerLocal.Service.Services.Signer
             }
             catch (Exception ex)
             {
-                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.Fatal);
+                LoggerFormat.StoreLogs(ex.ToString(), LogLevel.FATAL);
                 return new LogicResult<TsaClientsOutput>
                 {
                     Error = new Common.Error
                     {
-                        HttpStatusCode = Common.Enums.HttpStatusCodes.InternalServerError,
+                        HttpStatusCode = Common.Enums.HttpStatusCodes.INTERNAL,
                         StatusCode = Common.Enums.StatusCodes.UnknownError,
                         Message = Resource.UNKNOWNERROR
                     }
