@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 need=()
-for p in mono-complete xvfb xauth libgdiplus openssl poppler-utils python3; do
+for p in mono-complete xvfb xauth libgdiplus openssl poppler-utils python3 curl; do
   dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then

@@ -45,19 +45,19 @@ namespace OnlineSignerLocal.Host
         {
             LoggerFormat.StoreLogs("Host Service Starting on Port :" + port, LogLevel.INFO);
             _server = WebApp.Start<HostStartup>(url + ":" + port);
-            _state = HostingTaskState.Hosting;
+            _state = HostingTaskState.Running;
             LoggerFormat.StoreLogs("Host Service is running :  Host: " + url + ":" + port, LogLevel.INFO);
         }
 
         public static void StopHosting()
         {
-            if (_state == HostingTaskState.Hosting)
+            if (_state == HostingTaskState.Running)
             {
                 _server.Dispose();
                 _hostConfiguration.Dispose();
                 _state = HostingTaskState.Stopped;
             }
-            LoggerFormat.StoreLogs("Host Service stopped! ", LogLevel.WARN);
+            LoggerFormat.StoreLogs("Host Service stopped! ", LogLevel.WARRNING);
         }
     }
 }

@@ -187,7 +187,7 @@ namespace Swashbuckle.Application
         {
             var html = new StringBuilder("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>")
                 .Append(WebUtility.HtmlEncode((string)document["info"]["title"])).Append("</title></head><body><h1>")
-                .Append(WebUtility.HtmlEncode((string)document["info"]["title"])).Append("</h1><p><a href=\"docs/")
+                .Append(WebUtility.HtmlEncode((string)document["info"]["title"])).Append("</h1><p><a href=\"/swagger/docs/")
                 .Append(WebUtility.HtmlEncode((string)document["info"]["version"])).Append("\">Swagger document</a></p><table border=\"1\">")
                 .Append("<tr><th>Method</th><th>Path</th><th>Summary</th></tr>");
             foreach (var path in (JObject)document["paths"])

@@ -25,8 +25,8 @@ namespace OnlineSignerLocal.Host.Filters
                 {
                     Error = new Error
                     {
-                        HttpStatusCode = HttpStatusCodes.BadRequest,
-                        StatusCode = StatusCodes.CantDoRequest,
+                        HttpStatusCode = HttpStatusCodes.VALIDATION,
+                        StatusCode = StatusCodes.InvalidInputArguments,
                         Message = Resource.INVALIDARGUMENTS
                     }
                 });
@@ -37,8 +37,8 @@ namespace OnlineSignerLocal.Host.Filters
                 {
                     Error = new Error
                     {
-                        HttpStatusCode = HttpStatusCodes.BadRequest,
-                        StatusCode = StatusCodes.CantDoRequest,
+                        HttpStatusCode = HttpStatusCodes.VALIDATION,
+                        StatusCode = StatusCodes.InvalidInputArguments,
                         Message = string.Join(", ",
                             actionContext.ModelState.Select(keyValuePair =>
                                 keyValuePair.Value?.Errors?.FirstOrDefault(x => x.ErrorMessage != string.Empty)

@@ -43,7 +43,7 @@ namespace OnlineSignerLocal.Host.Controllers.Version1
                     SignCertificateSerialNumber = input.SignCertificateSerialNumber,
                     Files = input.Files
                 }));
-            else if (input.SignFormat == SignFormatTypes.PAdES.ToString())
+            else if (input.SignFormat == SignFormatTypes.Pades.ToString())
                 return Result(PadesSignerService.Instance.Sign(new PadesSignInput()
                 {
                     SignCertificateSerialNumber = input.SignCertificateSerialNumber,
@@ -63,7 +63,7 @@ namespace OnlineSignerLocal.Host.Controllers.Version1
                     Files = input.Files,
                     TsaClientName = input.TsaClientName
                 }));
-            else if (input.SignFormat == SignFormatTypes.PAdES.ToString())
+            else if (input.SignFormat == SignFormatTypes.Pades.ToString())
                 return Result(PadesSignerService.Instance.Sign(new PadesSignInput()
                 {
                     SignCertificateSerialNumber = input.SignCertificateSerialNumber,
@@ -82,7 +82,7 @@ namespace OnlineSignerLocal.Host.Controllers.Version1
                 {
                     RawData = input.RawData
                 }));
-            else if (input.SignFormat == SignFormatTypes.PAdES.ToString())
+            else if (input.SignFormat == SignFormatTypes.Pades.ToString())
                 return Result(PadesSignerService.Instance.Verify(new PadesVerifyInput()
                 {
                     RawData = input.RawData
@@ -99,7 +99,7 @@ namespace OnlineSignerLocal.Host.Controllers.Version1
                 {
                     RawData = input.RawData
                 }));
-            else if (input.SignFormat == SignFormatTypes.PAdES.ToString())
+            else if (input.SignFormat == SignFormatTypes.Pades.ToString())
                 return Result(PadesSignerService.Instance.GetFiles(new PadesFilesInput()
                 {
                     RawData = input.RawData
@@ -127,8 +127,8 @@ namespace OnlineSignerLocal.Host.Controllers.Version1
         {
             Error = new Error()
             {
-                StatusCode = StatusCodes.LogicError,
-                HttpStatusCode = HttpStatusCodes.BadRequest,
+                StatusCode = StatusCodes.SignFormatsCaseError,
+                HttpStatusCode = HttpStatusCodes.VALIDATION,
                 Message = Resource.SIGNFORMATSCASEERROR
             }
         };
