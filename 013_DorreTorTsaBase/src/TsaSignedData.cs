@@ -127,6 +127,22 @@ namespace DorreTor.TsaBase
       return m_SignerInfo.ValidateSignature();
     }
 
+    /// <summary>
+    /// The time-stamp token as the server sent it: the decoded SignedData in a signed-data
+    /// ContentInfo.
+    /// </summary>
+    public byte[] ToTimeStampToken()
+    {
+      var buf = new Asn1Block();
+      buf.StartSequence();
+      buf.AddOid(SignedDataOid);
+      buf.StartExplicit(Asn1Tag.ContextSpecificC0);
+      buf.AddData(m_RawData);
+      buf.EndExplicit();
+      buf.EndSequence();
+      return buf.GetBuffer();
+    }
+
     void EncodeContentInfo(Asn1Block buf)
     {
       // EncapsulatedContentInfo shall conform to CMS syntax (IETF RFC 3852).

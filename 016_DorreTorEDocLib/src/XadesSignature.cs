@@ -237,21 +237,12 @@ namespace DorreTor.eDocLib
             if (!response.Success)
                 throw new EDocException(string.Format(EDocMessages.Sign_TimeStampRefused, response.FailureType));
 
-            // The token is the reply's SignedData in a ContentInfo.
-            var token = new Asn1Block();
-            token.StartSequence();
-            token.AddOid(SignedDataOid);
-            token.StartExplicit(Asn1Tag.ContextSpecificC0);
-            token.AddData(response.SignedData.RawData);
-            token.EndExplicit();
-            token.EndSequence();
-
             var unsigned = Add(Add((XmlElement)signature.SelectSingleNode(PropertiesPath.TrimEnd('/'), ns), Xades, "UnsignedProperties"),
                 Xades, "UnsignedSignatureProperties");
             var stamp = Add(unsigned, Xades, "SignatureTimeStamp");
             stamp.SetAttribute("Id", id + "-TimeStamp");
             Add(stamp, Ds, "CanonicalizationMethod").SetAttribute("Algorithm", SignedXml.XmlDsigExcC14NTransformUrl);
-            Add(stamp, Xades, "EncapsulatedTimeStamp", Convert.ToBase64String(token.GetBuffer()));
+            Add(stamp, Xades, "EncapsulatedTimeStamp", Convert.ToBase64String(response.SignedData.ToTimeStampToken()));
         }
 
         private static TsaSignedData DecodeToken(byte[] token)

@@ -6,17 +6,17 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
-using System.Xml.Linq;
 using AlgorithmManagerLayer;
 using DorreTor.eDocLib;
-using Newtonsoft.Json;
+using OnlineSignerLocal.Core.Logics;
+using OnlineSignerLocal.Model.DTOs;
 using Xunit;
 using static OnlineSignerLocal.Tests.TestSupport;
 
 namespace OnlineSignerLocal.Tests.EDoc
 {
     /// <summary>
-    /// eDoc containers through the calls that EdocLibrary and EdocManager make, signed with the
+    /// eDoc containers through EdocManager and EdocLibrary, signed with the
     /// card stand-in's certificates and time-stamped by the time-stamp server stand-in.
     /// </summary>
     [Collection(StandInsCollection.Name)]
@@ -42,40 +42,21 @@ namespace OnlineSignerLocal.Tests.EDoc
         }
 
         /// <summary>
-        /// As EdocSigner and EdocManager.Sign: the algorithm from the certificate, then a stored
-        /// container opened (or the files added to a new one), then Sign and GetEdocBytes.
+        /// As EdocSigner does: the algorithm from the certificate, then EdocManager.Sign, which
+        /// opens a lone .edoc and adds a signature to it, or packs the files into a new container.
         /// </summary>
-        static byte[] SignAsManagerDoes(byte[] edoc, string timeStampUrl = null)
+        static byte[] Sign(byte[] edoc, string timeStampUrl = null)
         {
             AlgorithmManager.DetermineAlgorithmType(SignCertificate);
-            var library = new DorreTor.eDocLib.EDoc(new OpenXMLFileProvider());
-            if (edoc != null)
-                library.Open(edoc);
-            else if (Files.Any(file => !library.AddFile(file.Value, file.Key)))
-                throw new EDocException(EDocMessages.Sign_InvalidFile);
-            var result = library.Sign(new SignatureOptions
-            {
-                SigningCertificate = SignCertificate,
-                TsaCertificate = AuthCertificate,
-                Level = timeStampUrl == null ? SignatureLevel.BES : SignatureLevel.BEST
-            }, new SignatureProperties(SignatureType.General), timeStampUrl: timeStampUrl);
-            Assert.True(result.Status == ActionStatus.Success, result.ToString());
-            return library.GetEdocBytes();
+            var files = edoc == null
+                ? Files.Select(file => new FileDetailDto { Name = file.Key, RawData = file.Value }).ToList()
+                : new List<FileDetailDto> { new FileDetailDto { Name = "signed.edoc", RawData = edoc } };
+            return new EdocManager().Sign(files, SignCertificate, AuthCertificate, timeStampUrl).RawData;
         }
 
-        /// <summary>
-        /// As EdocManager.VerifyAll: the report's XML to JSON to the DTO shape of the Model.
-        /// </summary>
-        static Verification VerifyAsManagerDoes(byte[] edoc)
-        {
-            var library = new DorreTor.eDocLib.EDoc(new OpenXMLFileProvider());
-            library.Open(edoc);
-            var xml = library.VerifyAll().ToXml();
-            var json = JsonConvert.SerializeXNode(XDocument.Parse(xml.InnerXml).Element("eDocVerification"));
-            return JsonConvert.DeserializeObject<Root>(json).EdocVerification;
-        }
+        static EdocVerificationMappedDto Verify(byte[] edoc) => new EdocManager().VerifyAll(edoc);
 
-        static IEnumerable<string> Invalid(ActionNode signature) =>
+        static IEnumerable<string> Invalid(ActionBaseMappedDto signature) =>
             signature.ActionBase.Where(check => check.Result.Status == "INVALID").Select(check => check.Id + " " + check.Object);
 
         static byte[] ChangeEntry(byte[] edoc, string entryName, Func<byte[], byte[]> change)
@@ -99,44 +80,42 @@ namespace OnlineSignerLocal.Tests.EDoc
         [Fact]
         public void SignedFilesVerifyValidAndComeBackUnchanged()
         {
-            var edoc = SignAsManagerDoes(null);
+            var edoc = Sign(null);
 
-            var report = VerifyAsManagerDoes(edoc);
-            Assert.Equal("VALID", report.Result.Status);
-            var signature = Assert.Single(report.Details.ActionBase);
+            var report = Verify(edoc);
+            Assert.Equal("VALID", report.AllStatus);
+            var signature = Assert.Single(report.ActionBase);
             Assert.Equal("S1", signature.Object);
             Assert.Equal(new[] { "SignatureValue", "SigningCertificate", "SignedProperties", "FileDigest", "FileDigest" },
                 signature.ActionBase.Select(check => check.Id));
             Assert.Empty(Invalid(signature));
 
-            var library = new DorreTor.eDocLib.EDoc(new OpenXMLFileProvider());
-            library.Open(edoc);
-            Assert.Equal(Files, library.GetFiles().ToDictionary(file => file.Name, file => file.Bytes));
+            Assert.Equal(Files, new EdocManager().GetFiles(edoc).ToDictionary(file => file.Name, file => file.RawData));
         }
 
         [Fact]
         public void SecondSignatureWithTimeStampVerifiesValid()
         {
-            var edoc = SignAsManagerDoes(SignAsManagerDoes(null), _standIns.TsaUrl.ToString());
+            var edoc = Sign(Sign(null), _standIns.TsaUrl.ToString());
 
-            var report = VerifyAsManagerDoes(edoc);
-            Assert.True(report.Result.Status == "VALID", report.Result.Message);
-            Assert.Equal(new[] { "S1", "S2" }, report.Details.ActionBase.Select(signature => signature.Object));
-            Assert.DoesNotContain(report.Details.ActionBase[0].ActionBase, check => check.Id.StartsWith("TimeStamp"));
+            var report = Verify(edoc);
+            Assert.True(report.AllStatus == "VALID", report.Description);
+            Assert.Equal(new[] { "S1", "S2" }, report.ActionBase.Select(signature => signature.Object));
+            Assert.DoesNotContain(report.ActionBase[0].ActionBase, check => check.Id.StartsWith("TimeStamp"));
             Assert.Equal(new[] { "TimeStampImprint", "TimeStampSignature" },
-                report.Details.ActionBase[1].ActionBase.Select(check => check.Id).Where(id => id.StartsWith("TimeStamp")));
-            Assert.Empty(Invalid(report.Details.ActionBase[1]));
+                report.ActionBase[1].ActionBase.Select(check => check.Id).Where(id => id.StartsWith("TimeStamp")));
+            Assert.Empty(Invalid(report.ActionBase[1]));
         }
 
         [Fact]
         public void ChangedFileMakesTheContainerInvalidAndIsNamed()
         {
-            var edoc = ChangeEntry(SignAsManagerDoes(null), "files/contract.txt", bytes => bytes.Concat(new byte[] { 0 }).ToArray());
+            var edoc = ChangeEntry(Sign(null), "files/contract.txt", bytes => bytes.Concat(new byte[] { 0 }).ToArray());
 
-            var report = VerifyAsManagerDoes(edoc);
-            Assert.Equal("INVALID", report.Result.Status);
-            Assert.Contains("S1 FileDigest contract.txt", report.Result.Message);
-            Assert.Equal(new[] { "FileDigest contract.txt" }, Invalid(report.Details.ActionBase[0]));
+            var report = Verify(edoc);
+            Assert.Equal("INVALID", report.AllStatus);
+            Assert.Contains("S1 FileDigest contract.txt", report.Description);
+            Assert.Equal(new[] { "FileDigest contract.txt" }, Invalid(report.ActionBase[0]));
         }
 
         [Theory]
@@ -145,7 +124,7 @@ namespace OnlineSignerLocal.Tests.EDoc
         [InlineData("EncapsulatedTimeStamp", new[] { "TimeStampSignature S2" })]
         public void ChangedSignatureFailsTheChecksOverTheChangedPart(string element, string[] failedChecks)
         {
-            var edoc = SignAsManagerDoes(SignAsManagerDoes(null), _standIns.TsaUrl.ToString());
+            var edoc = Sign(Sign(null), _standIns.TsaUrl.ToString());
             edoc = ChangeEntry(edoc, "signatures/signature2.xml", bytes =>
             {
                 var doc = new XmlDocument { PreserveWhitespace = true };
@@ -158,10 +137,10 @@ namespace OnlineSignerLocal.Tests.EDoc
                 return Encoding.UTF8.GetBytes(doc.OuterXml);
             });
 
-            var report = VerifyAsManagerDoes(edoc);
-            Assert.Equal("INVALID", report.Result.Status);
-            Assert.Empty(Invalid(report.Details.ActionBase[0]));
-            Assert.Equal(failedChecks, Invalid(report.Details.ActionBase[1]));
+            var report = Verify(edoc);
+            Assert.Equal("INVALID", report.AllStatus);
+            Assert.Empty(Invalid(report.ActionBase[0]));
+            Assert.Equal(failedChecks, Invalid(report.ActionBase[1]));
         }
 
         [Fact]
@@ -175,7 +154,7 @@ namespace OnlineSignerLocal.Tests.EDoc
             Assert.False(library.AddFile(new byte[1], "../b.txt"));
             Assert.False(library.AddFile(new byte[1], "dir\\b.txt"));
 
-            library.Open(SignAsManagerDoes(null));
+            library.Open(Sign(null));
             Assert.False(library.AddFile(new byte[1], "b.txt"));
         }
 
@@ -205,34 +184,6 @@ namespace OnlineSignerLocal.Tests.EDoc
         {
             Assert.True(SignatureHelper.GetCertificatePrivateKeyTwo(SignCertificate));
             Assert.False(SignatureHelper.GetCertificatePrivateKeyTwo(PkiCert("ca")));
-        }
-
-        // The Model's DTO shape (EdocVerificationRootDto and below), with its JSON names.
-        class Root { public Verification EdocVerification { get; set; } }
-
-        class Verification
-        {
-            public Result Result { get; set; }
-            public string VerificationTime { get; set; }
-            public Details Details { get; set; }
-        }
-
-        class Details { [JsonProperty("action")] public List<ActionNode> ActionBase { get; set; } }
-
-        class ActionNode
-        {
-            [JsonProperty("@id")] public string Id { get; set; }
-            [JsonProperty("@object")] public string Object { get; set; }
-            public string VerificationTime { get; set; }
-            public Result Result { get; set; }
-            public List<ActionNode> Action { get; set; }
-            [JsonProperty("action")] public List<ActionNode> ActionBase { get; set; }
-        }
-
-        class Result
-        {
-            [JsonProperty("@status")] public string Status { get; set; }
-            [JsonProperty("@message")] public string Message { get; set; }
         }
     }
 }

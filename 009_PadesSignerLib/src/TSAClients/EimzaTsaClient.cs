@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 using DorreTor.TsaBase;
-using DorreTor.UtilAsn1Codec;
 using iTextSharp.text.pdf;
 using TsaClient = DorreTor.Tsa.Client.TsaClient;
 
@@ -14,7 +13,6 @@ namespace PAdesLTVCustom.TSAClients
     public class EimzaTsaClient : ITsaClient
     {
         private const int TOKENSIZEESTIMATE = 4096;
-        private static readonly ObjectId SignedDataOid = new ObjectId("1.2.840.113549.1.7.2");
         private readonly TsaClient tsaClient;
 
         public EimzaTsaClient(string url, X509Certificate2 authCertificate)
@@ -32,15 +30,7 @@ namespace PAdesLTVCustom.TSAClients
             TsaResponse response = tsaClient.GetTsaResponse(new TsaRequest(new TsaMessageImprint(imprint)) { CertificateRequired = true });
             if (!response.Success)
                 throw new TsaDataException("Time-stamp not granted: {0} ({1})", response.ResponseType, response.FailureType);
-
-            Asn1Block token = new Asn1Block();
-            token.StartSequence();
-            token.AddOid(SignedDataOid);
-            token.StartExplicit(Asn1Tag.ContextSpecificC0);
-            token.AddData(response.SignedData.RawData);
-            token.EndExplicit();
-            token.EndSequence();
-            return token.GetBuffer();
+            return response.SignedData.ToTimeStampToken();
         }
 
         public int GetTokenSizeEstimate()
