@@ -34,13 +34,6 @@ namespace OnlineSignerLocal.Tests.EDoc
 
         public EDocTests(StandIns standIns) => _standIns = standIns;
 
-        static X509Certificate2 FromStore(string serial)
-        {
-            var store = new X509Store();
-            store.Open(OpenFlags.ReadOnly);
-            return store.Certificates.Find(X509FindType.FindBySerialNumber, serial, false)[0];
-        }
-
         /// <summary>
         /// As EdocSigner does: the algorithm from the certificate, then EdocManager.Sign, which
         /// opens a lone .edoc and adds a signature to it, or packs the files into a new container.

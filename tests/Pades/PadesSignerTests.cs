@@ -6,13 +6,13 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using AlgorithmManagerLayer;
-using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.X509;
-using PAdesLTVCustom.TSAClients;
+using OnlineSignerLocal.Core.Logics;
+using OnlineSignerLocal.Model.DTOs;
 using PadesSignerLib;
 using Xunit;
 using static OnlineSignerLocal.Tests.TestSupport;
@@ -98,61 +98,14 @@ namespace OnlineSignerLocal.Tests.Pades
         }
 
         /// <summary>
-        /// The settings and the algorithm choice of PadesSigner and PadesLibrary.Sign.
+        /// As PadesSigner does: the algorithm from the certificate, then PadesLibrary.Sign.
         /// </summary>
         private byte[] Sign(bool timeStamp)
         {
             var signCert = FromStore(SignSerial);
             AlgorithmManager.DetermineAlgorithmType(signCert);
-            var signer = new X509Certificate2Signature(signCert, "SHA-256");
-            var digitalSigner = timeStamp
-                ? new CustomDigitalSigner(signer, new EimzaTsaClient(_standIns.TsaUrl.ToString(), FromStore(AuthSerial)))
-                : new CustomDigitalSigner(signer);
-            var pdfSigner = new CustomPdfSigner(digitalSigner)
-            {
-                AddCACertificate = true,
-                SignatureContact = "OnlineSigner V2",
-                SignatureOnPage = 1,
-                SignaturePositionLowerLeftX = -1,
-                SignaturePositionLowerLeftY = -1,
-                SignaturePositionUpperRightX = -1,
-                SignaturePositionUpperRightY = -1,
-                FontSize = 10f,
-                SignatureVisible = false
-            };
-            using (var input = new MemoryStream(MakePdf()))
-            using (var output = new MemoryStream())
-            {
-                pdfSigner.Sign(input, output);
-                return output.ToArray();
-            }
-        }
-
-        private static X509Certificate2 FromStore(string serial)
-        {
-            var store = new X509Store();
-            store.Open(OpenFlags.ReadOnly);
-            try
-            {
-                return store.Certificates.Find(X509FindType.FindBySerialNumber, serial, false)[0];
-            }
-            finally
-            {
-                store.Close();
-            }
-        }
-
-        private static byte[] MakePdf()
-        {
-            using (var stream = new MemoryStream())
-            {
-                var document = new Document();
-                PdfWriter.GetInstance(document, stream);
-                document.Open();
-                document.Add(new Paragraph("A document to sign."));
-                document.Close();
-                return stream.ToArray();
-            }
+            var file = new FileDetailDto { Name = "a.pdf", RawData = MakePdf() };
+            return new PadesLibrary().Sign(file, signCert, FromStore(AuthSerial), timeStamp ? _standIns.TsaUrl.ToString() : null).RawData;
         }
 
         /// <summary>

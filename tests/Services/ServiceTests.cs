@@ -1,8 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
 using OnlineSignerLocal.Common.Enums;
 using OnlineSignerLocal.Model.DTOs;
 using OnlineSignerLocal.Model.Inputs;
@@ -26,17 +23,6 @@ namespace OnlineSignerLocal.Tests.Services
 
         static List<FileDetailDto> Files(params string[] names) =>
             names.Select(n => new FileDetailDto { Name = n, RawData = System.Text.Encoding.UTF8.GetBytes("content of " + n) }).ToList();
-
-        static byte[] Pdf()
-        {
-            var output = new MemoryStream();
-            var document = new Document();
-            PdfWriter.GetInstance(document, output);
-            document.Open();
-            document.Add(new Paragraph("To be signed"));
-            document.Close();
-            return output.ToArray();
-        }
 
         [Fact]
         public void CertificatesFromStoreAreTheSigningCertificateOnly()
@@ -83,7 +69,7 @@ namespace OnlineSignerLocal.Tests.Services
         [InlineData("Default")]
         public void PadesIsSignedVerifiedAndUnpacked(string tsaClientName)
         {
-            var signed = PadesSignerService.Instance.Sign(new PadesSignInput { SignCertificateSerialNumber = SignSerial, Files = new List<FileDetailDto> { new FileDetailDto { Name = "a.pdf", RawData = Pdf() } }, TsaClientName = tsaClientName });
+            var signed = PadesSignerService.Instance.Sign(new PadesSignInput { SignCertificateSerialNumber = SignSerial, Files = new List<FileDetailDto> { new FileDetailDto { Name = "a.pdf", RawData = MakePdf() } }, TsaClientName = tsaClientName });
             Assert.Null(signed.Error);
             var pdf = signed.Output.PadesFile.RawData;
 
@@ -98,11 +84,11 @@ namespace OnlineSignerLocal.Tests.Services
         [Fact]
         public void PdfWithoutSignatureOrWithAChangedByteIsInvalid()
         {
-            var signed = PadesSignerService.Instance.Sign(new PadesSignInput { SignCertificateSerialNumber = SignSerial, Files = new List<FileDetailDto> { new FileDetailDto { Name = "a.pdf", RawData = Pdf() } } });
+            var signed = PadesSignerService.Instance.Sign(new PadesSignInput { SignCertificateSerialNumber = SignSerial, Files = new List<FileDetailDto> { new FileDetailDto { Name = "a.pdf", RawData = MakePdf() } } });
             var changed = signed.Output.PadesFile.RawData;
             changed[changed.Length - 10] ^= 1;
 
-            Assert.Equal("INVALID", PadesSignerService.Instance.Verify(new PadesVerifyInput { RawData = Pdf() }).Output.Result.AllStatus);
+            Assert.Equal("INVALID", PadesSignerService.Instance.Verify(new PadesVerifyInput { RawData = MakePdf() }).Output.Result.AllStatus);
             var verified = PadesSignerService.Instance.Verify(new PadesVerifyInput { RawData = changed }).Output.Result;
             Assert.Equal("INVALID", verified.AllStatus);
             Assert.Equal("INVALID", verified.ActionBase.Single().ActionBase.Single(a => a.Id == "SignatureValue").Result.Status);
