@@ -45,10 +45,11 @@ namespace OnlineSignerLocal.Tests
         });
 
         /// <summary>
-        /// The update server stand-in over a folder made by its prepare command.
+        /// The update server stand-in over a folder made by its prepare command (on a free port
+        /// unless one is given).
         /// </summary>
-        public Uri StartUpdateServer(string folder) =>
-            Start("python3", $"{RepoFile("stubs/update-server/update-server.py")} serve {folder} 0", p => p.StandardOutput.ReadLine());
+        public Uri StartUpdateServer(string folder, int port = 0) =>
+            Start("python3", $"{RepoFile("stubs/update-server/update-server.py")} serve {folder} {port}", p => p.StandardOutput.ReadLine());
 
         /// <summary>
         /// Starts a stand-in and reads where it listens from its output; the rest of its output is

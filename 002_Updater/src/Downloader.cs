@@ -26,7 +26,7 @@ namespace Updater
             long fileSize = 0;
             using (var webClient = new WebClient())
             {
-                webClient.OpenRead(fileUrl);
+                webClient.OpenRead(fileUrl).Close();
                 fileSize = Convert.ToInt64(webClient.ResponseHeaders["Content-Length"]);
             }
 

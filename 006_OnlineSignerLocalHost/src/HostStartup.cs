@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Web.Cors;
 using Microsoft.Owin.Cors;
 using Microsoft.Owin.Hosting;
 using Owin;
 using OnlineSignerLocal.Common.Enums;
+using OnlineSignerLocal.Common.Helpers;
 using OnlineSignerLocal.Host.Configurations;
 using LogManager;
 
@@ -20,13 +22,15 @@ namespace OnlineSignerLocal.Host
             {
                 PolicyResolver = context =>
                 {
-                    return Task.FromResult(new CorsPolicy
+                    var policy = new CorsPolicy
                     {
-                        AllowAnyOrigin = true,
                         AllowAnyMethod = true,
                         AllowAnyHeader = true,
                         SupportsCredentials = true
-                    });
+                    };
+                    // only the web pages named in the configuration may call the service
+                    ConfigHelper.Instance.GetAppSetting("HostConfiguration", "AllowedOrigins").Split(',').ForEach(origin => policy.Origins.Add(origin.Trim()));
+                    return Task.FromResult(policy);
                 }
             }
         });  

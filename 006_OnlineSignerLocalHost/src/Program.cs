@@ -29,7 +29,7 @@ namespace OnlineSignerLocal.Host
                 var processNumber = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Count();
                 if (processNumber > 1)
                 {
-                    return;
+                    Environment.Exit(0);
                 }
                 VersionManager.SetVersion();
                 CertificateManager.Install();

@@ -1,6 +1,7 @@
 // Part of the CORS replacements (Microsoft.AspNet.Cors, Microsoft.Owin.Cors,
 // Microsoft.AspNet.WebApi.Cors): answers preflight requests and adds the CORS headers to
-// responses, as the policy allows. A header another CORS stage has set already is left alone.
+// responses of the origins the policy allows. A header another CORS stage has set already is
+// left alone.
 using System;
 using System.Linq;
 using System.Net;
@@ -29,10 +30,10 @@ namespace OnlineSignerLocal.Stubs
             var policy = await _policy(request);
             bool preflight = request.Method == HttpMethod.Options && request.Headers.Contains("Access-Control-Request-Method");
             var response = preflight ? new HttpResponseMessage(HttpStatusCode.OK) : await base.SendAsync(request, cancellationToken);
-            if (!policy.AllowAnyOrigin || response.Headers.Contains("Access-Control-Allow-Origin"))
+            if (!(policy.AllowAnyOrigin || policy.Origins.Contains(origin)) || response.Headers.Contains("Access-Control-Allow-Origin"))
                 return response;
 
-            response.Headers.Add("Access-Control-Allow-Origin", policy.SupportsCredentials ? origin : "*");
+            response.Headers.Add("Access-Control-Allow-Origin", policy.AllowAnyOrigin && !policy.SupportsCredentials ? "*" : origin);
             if (policy.SupportsCredentials)
                 response.Headers.Add("Access-Control-Allow-Credentials", "true");
             if (preflight && policy.AllowAnyMethod)

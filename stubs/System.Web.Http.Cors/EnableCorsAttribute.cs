@@ -1,5 +1,6 @@
 // Replaces System.Web.Http.Cors' EnableCorsAttribute and HttpConfiguration.EnableCors (package
-// Microsoft.AspNet.WebApi.Cors): "*" allows any origin, header or method; the policy is applied
+// Microsoft.AspNet.WebApi.Cors): "*" allows any origin, header or method, else origins is a
+// comma-separated list of the origins allowed; the policy is applied
 // to every response of the configuration, and preflight requests are answered.
 using System;
 using System.Threading.Tasks;
@@ -16,6 +17,8 @@ namespace System.Web.Http.Cors
         public EnableCorsAttribute(string origins, string headers, string methods)
         {
             Policy = new CorsPolicy { AllowAnyOrigin = origins == "*", AllowAnyHeader = headers == "*", AllowAnyMethod = methods == "*" };
+            foreach (var origin in origins.Split(','))
+                Policy.Origins.Add(origin.Trim());
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -53,6 +54,27 @@ namespace OnlineSignerLocal.Tests.Host
             Assert.True((bool)body["isSuccess"]);
             Assert.EndsWith(".edoc", (string)body["output"]["edocFile"]["name"]);
             Assert.NotEmpty(Convert.FromBase64String((string)body["output"]["edocFile"]["rawData"]));
+        }
+
+        [Theory]
+        [InlineData("http://signing.test", true)]
+        [InlineData("http://other.test", false)]
+        public void OnlyTheConfiguredWebPageMayCallFromABrowser(string origin, bool allowed)
+        {
+            using (var client = new HttpClient())
+            {
+                var preflight = new HttpRequestMessage(HttpMethod.Options, _url + "basesign");
+                preflight.Headers.Add("Origin", origin);
+                preflight.Headers.Add("Access-Control-Request-Method", "POST");
+                var call = new HttpRequestMessage(HttpMethod.Get, _url + "signformats");
+                call.Headers.Add("Origin", origin);
+
+                foreach (var request in new[] { preflight, call })
+                {
+                    var response = client.SendAsync(request).Result;
+                    Assert.Equal(allowed, response.Headers.TryGetValues("Access-Control-Allow-Origin", out var values) && values.Single() == origin);
+                }
+            }
         }
 
         [Fact]

@@ -33,6 +33,7 @@ namespace OnlineSignerLocal.Tests.Model
             yield return Case(i => i.Files.Add(new FileDetailDto { Name = "a.pdf", RawData = new byte[] { 2 } }), Resource.SAMENAMES);
             yield return Case(i => i.Files.Add(new FileDetailDto { Name = "b.edoc", RawData = new byte[] { 2 } }), Resource.INVALIDEXTENSION);
             yield return Case(i => i.Files[0].Name = "a/b.pdf", Resource.ISINVALID);
+            yield return Case(i => i.Files[0].Name = null, string.Format(Resource.NOTEMPTY, "Name"));
         }
 
         static object[] Case(System.Action<FullSignInput> change, string message) => new object[] { change, message };

@@ -1,7 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using OnlineSignerLocal.Common.Helpers;
+using OnlineSignerLocal.Host.Helpers;
 using Updater;
 using Xunit;
 using static OnlineSignerLocal.Tests.TestSupport;
@@ -62,6 +66,27 @@ namespace OnlineSignerLocal.Tests.Updater
             for (int i = 0; i < 50 && !File.Exists(Path.Combine(app, "started")); i++)
                 Thread.Sleep(100);
             Assert.True(File.Exists(Path.Combine(app, "started")));
+        }
+
+        [Fact]
+        public void UpdateCheckComparesVersionsPartByPart()
+        {
+            var served = Path.Combine(NewTempDir(), "served");
+            Process.Start("python3", $"{RepoFile("stubs/update-server/update-server.py")} prepare {served} 1.0.10").WaitForExit();
+            _standIns.StartUpdateServer(served, new Uri(ConfigHelper.Instance.GetAppSetting("UpdaterConfiguration", "FtpUrl")).Port);
+            var versionFile = Path.Combine(Path.GetDirectoryName(typeof(VersionManager).Assembly.Location), "version.v");
+            File.WriteAllText(versionFile, "1.1.0");
+            typeof(VersionManager).GetField("timer", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Timer(_ => { }));
+            try
+            {
+                // 1.0.10 is older than 1.1.0: no update dialog, which would wait for an answer
+                var check = Task.Run(() => typeof(VersionManager).GetMethod("Check", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null }));
+                Assert.True(check.Wait(20000));
+            }
+            finally
+            {
+                File.Delete(versionFile);
+            }
         }
 
         [Fact]

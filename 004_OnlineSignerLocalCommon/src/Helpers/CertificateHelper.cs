@@ -99,7 +99,10 @@ namespace OnlineSignerLocal.Common.Helpers
             if (found.Count == 1)
                 result.SignCertificateFromStore = found[0];
             else
+            {
+                store.Close();
                 return null;
+            }
 
             // The partner is tried first at the serial just below, then just above, and finally as
             // the other of exactly two certificates sharing the subject name.
@@ -129,26 +132,23 @@ namespace OnlineSignerLocal.Common.Helpers
                 return null;
         }
         /// <summary>
-        /// Keeps characters 0-15 and treats characters 17-27 as a hex counter, stepping it by one.
-        /// For example counter "0000000000A" gives before "000000000009" and after "00000000000B",
-        /// each appended to the 16-character prefix; character 16 is not kept. Serials shorter than
-        /// 28 characters throw.
+        /// Keeps characters 0-15 and treats characters 16-27 as a hex counter, stepping it by one.
+        /// For example counter "00000000000A" gives before "000000000009" and after "00000000000B",
+        /// each appended to the 16-character prefix. Serials shorter than 28 characters throw.
         /// </summary>
         private static void GetSignCertificateSerialNumberBySignCert(X509Certificate2 signCertificate,
             out string serialNumberBefore, out string serialNumberAfter)
         {
             var firstPart = signCertificate.SerialNumber.Substring(0, 16);
-            var secondPart = Convert.ToInt64(signCertificate.SerialNumber.Substring(17, 11), 16);
+            var secondPart = Convert.ToInt64(signCertificate.SerialNumber.Substring(16, 12), 16);
 
-            var second_part_after = (secondPart + 1).ToString("X");
+            var second_part_after = (secondPart + 1).ToString("X12");
             var second_part_before = (secondPart - 1).ToString("X");
 
-            // Left-pads the 'before' value to 12 digits; 'after' gets the same number of zeros, so
-            // the two differ in length when the increment adds a digit.
+            // Left-pads the 'before' value to 12 digits, as 'after' is formatted above.
             while (12 - second_part_before.Length > 0)
             {
                 second_part_before = "0" + second_part_before;
-                second_part_after = "0" + second_part_after;
             }
 
             serialNumberAfter = firstPart + second_part_after;

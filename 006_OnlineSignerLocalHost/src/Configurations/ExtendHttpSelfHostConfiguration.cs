@@ -1,6 +1,7 @@
 using FluentValidation.WebApi;
 using log4net.Config;
 using Newtonsoft.Json.Serialization;
+using OnlineSignerLocal.Common.Helpers;
 using OnlineSignerLocal.Host.Filters;
 using Swashbuckle.Application;
 using System;
@@ -56,7 +57,7 @@ namespace OnlineSignerLocal.Host.Configurations
 
         private void ConfigureFilters() => Filters.Add(new ValidationFilter());
 
-        private void ConfigureCors() => this.EnableCors(new EnableCorsAttribute("*", "*", "*"));
+        private void ConfigureCors() => this.EnableCors(new EnableCorsAttribute(ConfigHelper.Instance.GetAppSetting("HostConfiguration", "AllowedOrigins"), "*", "*"));
 
         private void ConfigureRoutes() => this.MapHttpAttributeRoutes();
 

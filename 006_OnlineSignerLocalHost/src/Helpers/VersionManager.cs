@@ -83,11 +83,12 @@ namespace OnlineSignerLocal.Host.Helpers
 
                     string currentVersion = File.ReadAllText(versionFile);
 
-                    int verNumFrVer = Convert.ToInt32(version.Replace(".", string.Empty));
-                    int verNumCurVer = Convert.ToInt32(currentVersion.Replace(".", string.Empty));
+                    var verNumFrVer = new Version(version);
+                    var verNumCurVer = new Version(currentVersion);
 
                     if (verNumFrVer > verNumCurVer)
                     {
+                        timer.Change(Timeout.Infinite, Timeout.Infinite);
                         var res = MessageBox.Show("Yeni versiya mövcuddur. Yeniləmək istəyirsiniz? \nVersion: " + version, "Onlayn İmzalayıcı yenilənmə", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                         if (res == DialogResult.Yes)
                         {

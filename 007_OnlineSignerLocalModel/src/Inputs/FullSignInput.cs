@@ -57,7 +57,7 @@ namespace OnlineSignerLocal.Model.Inputs
             // Contains also matches ".edoc" in the middle of a name.
             RuleFor(t => t.Files)
                             .Must(x => x != null && x.Count == 1)
-                            .When(x => x.Files != null && x.Files.Any(p => p.Name.Contains(".edoc")))
+                            .When(x => x.Files != null && x.Files.Any(p => p.Name != null && p.Name.Contains(".edoc")))
                             .WithMessage(x => Resource.INVALIDEXTENSION);
 
 

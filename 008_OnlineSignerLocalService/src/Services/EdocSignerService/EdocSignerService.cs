@@ -16,10 +16,10 @@ namespace OnlineSignerLocal.Service.Services.EdocSignerService
     public class EdocSignerService : IEdocSignerService
     {
         /// <summary>
-        /// This lock serialises container signing only; exclusion from the other operations comes
-        /// from the shared SignerService flag.
+        /// SignerService's lock: container signing, PAdES signing and certificate reads run one at
+        /// a time; the shared SignerService flag lets callers that find one running report busy.
         /// </summary>
-        private static readonly object _lockObject = new object();
+        private static readonly object _lockObject = SignerService._lockObject;
 
         static EdocSignerService _instance = null;
         /// <summary>

@@ -15,10 +15,10 @@ namespace OnlineSignerLocal.Service.Services.PadesSignerService
     public partial class PadesSignerService : IPadesSignerService
     {
         /// <summary>
-        /// This lock serialises PAdES signing only. Exclusion from container signing and
-        /// certificate reads comes from the shared SignerService flag, not this lock.
+        /// SignerService's lock: PAdES signing, container signing and certificate reads run one at
+        /// a time; the shared SignerService flag lets callers that find one running report busy.
         /// </summary>
-        private static readonly object _lockObject = new object();
+        private static readonly object _lockObject = SignerService._lockObject;
 
         static PadesSignerService _instance = null;
         /// <summary>

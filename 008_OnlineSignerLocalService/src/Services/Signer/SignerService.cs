@@ -16,9 +16,10 @@ namespace OnlineSignerLocal.Service.Services.Signer
     {
         /// <summary>
         /// Also guards the first creation of the singleton, so certificate reads and first-time
-        /// creation contend for this same lock.
+        /// creation contend for this same lock. The PAdES and container signing services share it,
+        /// so no two of these operations run together.
         /// </summary>
-        private static readonly object _lockObject = new object();
+        internal static readonly object _lockObject = new object();
         static SignerService _instance = null;
         /// <summary>
         /// Is In process
