@@ -12,8 +12,7 @@ namespace PadesSignerLib
         public bool Cades { get; set; }
         public bool AddCaCertificate { get; set; }
         /// <summary>
-        /// The TsaClient value is copied into this object only in the constructors. Setting
-        /// TsaClient later does not reach it.
+        /// The TsaClient value and the other settings are copied into this object at each Sign.
         /// </summary>
         private PRILERO digitalSigner = new PRILERO();
 
@@ -49,6 +48,7 @@ namespace PadesSignerLib
         /// </summary>
         internal SignedDocument Sign(byte[] data, CertificateInfo cert)
         {
+            digitalSigner.TsaClient = TsaClient;
             digitalSigner.Cades = Cades;
             digitalSigner.AddCaCertificate = AddCaCertificate;
             digitalSigner.Detached = Detached;

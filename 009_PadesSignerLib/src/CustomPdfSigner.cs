@@ -208,6 +208,7 @@ namespace PadesSignerLib
         {
             _signerCert = signerCert;
             _authCert = authCert;
+            _digitalSigner = new CustomDigitalSigner(new X509Certificate2Signature(signerCert, "SHA-256"));
         }
 
         public CustomPdfSigner(CustomDigitalSigner signer)
@@ -233,7 +234,8 @@ namespace PadesSignerLib
             {
                 reader.Close();
                 // The reader is rebuilt from the same stream because the first reader was closed.
-                // The stream is read on from its current position.
+                // The first reader read the stream to its end, so it is read again from the start.
+                sourceStream.Position = 0;
                 reader = new PdfReader(sourceStream);
                 stamper = PdfStamper.CreateSignature(reader, destinationStream, '\0', null, false);
             }
@@ -286,17 +288,19 @@ namespace PadesSignerLib
             
             // If any one coordinate is Auto, all four are replaced, so a partly set rectangle is
             // discarded. On a 595-point-wide page this gives (297, 30)-(565, 80): the right half
-            // of a 50-point strip near the bottom.
+            // of a 50-point strip near the bottom. The fields keep Auto for the next document.
+            int lowerLeftX = signaturePositionLowerLeftX, lowerLeftY = signaturePositionLowerLeftY, upperRightX = signaturePositionUpperRightX, upperRightY = signaturePositionUpperRightY;
             if (signaturePositionLowerLeftX == CustomPdfSigner.Auto || signaturePositionLowerLeftY == CustomPdfSigner.Auto || signaturePositionUpperRightX == CustomPdfSigner.Auto || signaturePositionUpperRightY == CustomPdfSigner.Auto)
             {
                 Rectangle psize = reader.GetPageSize(signPage);
-                signaturePositionLowerLeftX = (int)(psize.Width / 2);
-                signaturePositionLowerLeftY = 30;
-                signaturePositionUpperRightX = (int)(psize.Width - 30);
-                signaturePositionUpperRightY = 80;
+                lowerLeftX = (int)(psize.Width / 2);
+                lowerLeftY = 30;
+                upperRightX = (int)(psize.Width - 30);
+                upperRightY = 80;
             }
 
-            appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(signaturePositionLowerLeftX, signaturePositionLowerLeftY, signaturePositionUpperRightX, signaturePositionUpperRightY), signPage, null);
+            // Without SetVisibleSignature the field gets an empty rectangle: an invisible signature.
+            if (signatureVisible) appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(lowerLeftX, lowerLeftY, upperRightX, upperRightY), signPage, null);
             // No private key is given to iText. The signature bytes come from the external signer
             // further down.
             appearance.SetCrypto(null, chain, null, null);
@@ -331,8 +335,10 @@ namespace PadesSignerLib
 
             System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
             // The value is in bytes of the written file. Each signature byte becomes two hex
-            // digits, plus the two angle brackets: 9000 * 2 + 2 = 18002.
-            exc[PdfName.Contents] = SIGNATURESIZE * 2 + 2;
+            // digits, plus the two angle brackets: 9000 * 2 + 2 = 18002. A time-stamp client adds
+            // the size it estimates for its token.
+            int signatureSize = SIGNATURESIZE + (TsaClient != null ? TsaClient.GetTokenSizeEstimate() : 0);
+            exc[PdfName.Contents] = signatureSize * 2 + 2;
             appearance.PreClose(exc);
 
 
@@ -360,10 +366,10 @@ namespace PadesSignerLib
 
             byte[] content = _digitalSigner.Sign(ss.ToArray(), new CertificateInfo { Id = _digitalSigner.SignatureCreater.SignerCert.SerialNumber, RawValue = _digitalSigner.SignatureCreater.SignerCert.RawData }).ToByteArray();
 
-            // The CMS is zero-padded to exactly SIGNATURESIZE, because the hex written by Close
-            // must match the reserved length. A CMS longer than 9000 bytes, for example one with a
-            // large timestamp or chain, makes Array.Copy throw.
-            byte[] paddedSig = new byte[SIGNATURESIZE];
+            // The CMS is zero-padded to exactly signatureSize, because the hex written by Close
+            // must match the reserved length. A CMS longer than that, for example one with a
+            // large chain, makes Array.Copy throw.
+            byte[] paddedSig = new byte[signatureSize];
             System.Array.Copy(content, 0, paddedSig, 0, content.Length);
 
             PdfDictionary dic2 = new PdfDictionary();

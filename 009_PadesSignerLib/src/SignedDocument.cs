@@ -160,10 +160,10 @@ namespace PadesSignerLib
                 // prendo l'oggetto EncapsulatedContentInfo
                 byte[] buffer = ((Asn1Encodable)sd.EncapContentInfo.Content.ToAsn1Object()).GetEncoded();
 
-                // The encapsulated content is parsed as a tagged object whose inner value is the
-                // OCTET STRING holding the signed bytes.
-                Asn1TaggedObject tagged = (Asn1TaggedObject)Asn1Object.FromByteArray(buffer);
-                Asn1OctetString octs = Asn1OctetString.GetInstance(tagged);
+                // The encapsulated content is the OCTET STRING holding the signed bytes; its
+                // explicit tag was already taken off when the CMS was parsed.
+                Asn1Object content = Asn1Object.FromByteArray(buffer);
+                Asn1OctetString octs = Asn1OctetString.GetInstance(content);
 
                 return octs.GetOctets();
             }
@@ -187,8 +187,8 @@ namespace PadesSignerLib
         }
 
         /// <summary>
-        /// The result is true only if every signer verifies against its own embedded certificate.
-        /// Trust in that certificate is not checked here.
+        /// The result is true only if there is a signer and every signer verifies against its own
+        /// embedded certificate. Trust in that certificate is not checked here.
         /// </summary>
         public bool Verify()
         {
@@ -200,7 +200,8 @@ namespace PadesSignerLib
             IStore<X509Certificate> certs = this.signedData.GetCertificates();
             // prendo i singoli firmatari
             ICollection<SignerInformation> c = signers.GetSigners();
-            bool toReturn = true;
+            // A CMS without signer infos carries no signature, so it does not verify.
+            bool toReturn = c.Count > 0;
             foreach (SignerInformation signer in c)
             {
                 // prendo il certificato
@@ -263,7 +264,7 @@ namespace PadesSignerLib
             // recupero la lista dei certificati
             IStore<X509Certificate> certs = cms.GetCertificates();
             ICollection<SignerInformation> c = signers.GetSigners();
-            bool toReturn = true;
+            bool toReturn = c.Count > 0;
             foreach (SignerInformation signer in c)
             {
                 // prendo il certificato

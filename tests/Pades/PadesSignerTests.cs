@@ -70,6 +70,50 @@ namespace OnlineSignerLocal.Tests.Pades
             Assert.Contains("Signature is Valid.", PdfSig(pdf));
         }
 
+        [Fact]
+        public void SignsAPdfWhoseXrefMustBeRebuilt()
+        {
+            var pdf = MakePdf();
+            var pdfWithoutStartxref = pdf.Take(Encoding.ASCII.GetString(pdf).LastIndexOf("startxref")).ToArray();
+
+            var signed = Sign(timeStamp: false, pdfWithoutStartxref);
+
+            Assert.True(SignedDocument.FromByteArray(Contents(signed, out var signedBytes)).Verify(signedBytes));
+        }
+
+        [Fact]
+        public void SignerMadeFromTheCertificatesSigns()
+        {
+            var output = new MemoryStream();
+            new CustomPdfSigner(FromStore(SignSerial), FromStore(AuthSerial)).Sign(new MemoryStream(MakePdf()), output);
+
+            Assert.True(SignedDocument.FromByteArray(Contents(output.ToArray(), out var signedBytes)).Verify(signedBytes));
+        }
+
+        [Fact]
+        public void InvisibleSignatureHasNoWidgetArea()
+        {
+            var fields = new PdfReader(Sign(timeStamp: false)).AcroFields;
+
+            Assert.Equal(new float[] { 0, 0, 0, 0 }, fields.GetFieldPositions(fields.GetSignatureNames()[0]).Skip(1));
+        }
+
+        [Fact]
+        public void AttachedCmsGivesItsContentAndVerifiesOnlyWithASigner()
+        {
+            var dir = NewTempDir();
+            File.WriteAllText(Path.Combine(dir, "data.txt"), "content");
+            OpenSsl($"cms -sign -nodetach -binary -in data.txt -signer {PkiFile("sign.crt")} -inkey {PkiFile("sign.key")} -outform DER -out cms.der", dir);
+            var signed = SignedDocument.FromByteArray(File.ReadAllBytes(Path.Combine(dir, "cms.der")));
+            var content = Encoding.ASCII.GetBytes("content");
+            var noSigner = new CmsSignedDataGenerator();
+
+            Assert.True(signed.Verify());
+            Assert.Equal(content, signed.PlainText);
+            Assert.False(SignedDocument.FromByteArray(noSigner.Generate(new CmsProcessableByteArray(content), true).GetEncoded()).Verify());
+            Assert.False(SignedDocument.FromByteArray(noSigner.Generate(new CmsProcessableByteArray(content), false).GetEncoded()).Verify(content));
+        }
+
         [Theory]
         [InlineData("DER")]
         [InlineData("PEM")]
@@ -100,11 +144,11 @@ namespace OnlineSignerLocal.Tests.Pades
         /// <summary>
         /// As PadesSigner does: the algorithm from the certificate, then PadesLibrary.Sign.
         /// </summary>
-        private byte[] Sign(bool timeStamp)
+        private byte[] Sign(bool timeStamp, byte[] pdf = null)
         {
             var signCert = FromStore(SignSerial);
             AlgorithmManager.DetermineAlgorithmType(signCert);
-            var file = new FileDetailDto { Name = "a.pdf", RawData = MakePdf() };
+            var file = new FileDetailDto { Name = "a.pdf", RawData = pdf ?? MakePdf() };
             return new PadesLibrary().Sign(file, signCert, FromStore(AuthSerial), timeStamp ? _standIns.TsaUrl.ToString() : null).RawData;
         }
 
