@@ -36,7 +36,7 @@ namespace DorreTor.OcspBase
 		public DateTime NextUpdate
 		{
 			get { return m_NextUpdate; }
-			set { m_NextUpdate = value.AddTicks(-(value.Ticks%TimeSpan.TicksPerSecond)); }
+			set { m_NextUpdate = value==DateTime.MaxValue ? value : value.AddTicks(-(value.Ticks%TimeSpan.TicksPerSecond)); }
 		}
 
 		/// <summary>

@@ -174,6 +174,10 @@ namespace DorreTor.OcspBase
 			get { return m_SigningCert; }
 			set
 			{
+				if (value!=m_SigningCert)
+				{
+					m_SavedHash=null;
+				}
 				m_SigningCert=value;
 				if (m_SigningCert==null)
 				{
@@ -284,7 +288,7 @@ namespace DorreTor.OcspBase
 			}
 			else
 			{
-				m_ResponderName=buf.ReadAsString(Asn1Tag.Utf8String);
+				m_ResponderName=new X500DistinguishedName(buf.ReadWithTag(Asn1Tag.Sequence)).Name;
 			}
 			buf.Location=start+length;
 		}
@@ -388,10 +392,13 @@ namespace DorreTor.OcspBase
 				return new SHA1Managed();
 			}
 			if (SignatureAlgorithm.Equals(ObjectId.Sha256) || 
-				SignatureAlgorithm.Equals(ObjectId.RsaWithSha256) ||
-				SignatureAlgorithm.Equals(ObjectId.RsaWithSha512))
+				SignatureAlgorithm.Equals(ObjectId.RsaWithSha256))
 			{
 				return SHA256.Create();
+			}
+			if (SignatureAlgorithm.Equals(ObjectId.RsaWithSha512))
+			{
+				return SHA512.Create();
 			}
 			throw  new OcspConfigurationException("Internal error: unrecognized algorithm OID {0}", SignatureAlgorithm);
 		}
@@ -419,7 +426,7 @@ namespace DorreTor.OcspBase
 		{
 			if( null == m_SigningCert )
 			{
-				return;
+				throw new OcspDataException("Invalid Ocsp response: no certificate to check its signature against");
 			}
 
 			AsymmetricAlgorithm key=m_SigningCert.PublicKey.Key;
@@ -453,10 +460,8 @@ namespace DorreTor.OcspBase
 		{
 			int dataLength=endOfData-startOfData;
 			var area=buf.GetBytes(startOfData, dataLength);
-			if (m_Signature==null)
-			{
-				m_Signature=Sign(area);
-			}
+			// sign the data as encoded now: a signature kept from before would not match it
+			m_Signature=Sign(area);
 			// and store it	
 			buf.AddBitString(m_Signature, 0);
 		}
@@ -484,7 +489,7 @@ namespace DorreTor.OcspBase
 			buf.EndSequence();
 		}
 
-		private static byte[] m_SavedHash;
+		private byte[] m_SavedHash;
 
 		private void DecodeBasicOCSPResponse(Asn1Block buf)
 		{
@@ -525,7 +530,7 @@ namespace DorreTor.OcspBase
 			Array.Copy(tmp, 1, m_Signature, 0, m_Signature.Length);
 			try
 			{
-				// now check signature if possible, 
+				// now check signature against the embedded or the given signing cert
 				CheckSignature(buf, signedDataStart, signedDataEnd);
 			}
 			catch

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.IO;
 using DorreTor.UtilAsn1Codec;
@@ -56,9 +57,10 @@ namespace DorreTor.Ocsp.Client
 		/// <summary>
 		/// Creates a new instance of the <see cref="OcspClient"/>.
 		/// </summary>
+		/// <remarks>The server address is the application setting <c>OCSPServer</c>; without it, set <see cref="Server"/>.</remarks>
 		public OcspClient()
         {
-			string serverUrl = "OCSPServer";
+			string serverUrl = ConfigurationManager.AppSettings["OCSPServer"];
 			if(serverUrl!=null)
 				m_Server = new Uri(serverUrl);
 		}
@@ -172,23 +174,30 @@ namespace DorreTor.Ocsp.Client
 			reqStream.Close();
 
 			/* Read the response */
-			WebResponse httpResp = httpReq.GetResponse();
-			int responseSize = (int)httpResp.ContentLength;
-			byte[] responseBytes = new byte[responseSize];
-			if (httpResp.ContentType != "application/ocsp-response") {
-				LoggerFormat.StoreLogs("Incorrect response type from backend - OCSP", LogLevel.ERROR);
-				throw new OcspNetworkException("Incorrect response type from backend");
+			using (WebResponse httpResp = httpReq.GetResponse()) {
+				int responseSize = (int)httpResp.ContentLength;
+				byte[] responseBytes = new byte[Math.Max(responseSize, 0)];
+				if (httpResp.ContentType != "application/ocsp-response") {
+					LoggerFormat.StoreLogs("Incorrect response type from backend - OCSP", LogLevel.ERROR);
+					throw new OcspNetworkException("Incorrect response type from backend");
+				}
+				Stream respStream = httpResp.GetResponseStream();
+				if (responseSize < 0) {
+					/* No length given (chunked): the response runs to the end of the stream */
+					MemoryStream allBytes = new MemoryStream();
+					respStream.CopyTo(allBytes);
+					return allBytes.ToArray();
+				}
+				int totalRead = 0;
+				int bytesRead;
+				while (totalRead < responseSize && (bytesRead = respStream.Read(responseBytes, totalRead, responseSize - totalRead)) > 0)
+					totalRead += bytesRead;
+				if (responseSize != totalRead) {
+					LoggerFormat.StoreLogs("Incorrect response size from backend - OCSP", LogLevel.ERROR);
+					throw new OcspNetworkException("Incorrect response size from backend");
+				}
+				return responseBytes;
 			}
-			Stream respStream = httpResp.GetResponseStream();
-			int totalRead = 0;
-			int bytesRead;
-			while (totalRead < responseSize && (bytesRead = respStream.Read(responseBytes, totalRead, responseSize - totalRead)) > 0)
-				totalRead += bytesRead;
-			if (responseSize != totalRead) {
-				LoggerFormat.StoreLogs("Incorrect response size from backend - OCSP", LogLevel.ERROR);
-				throw new OcspNetworkException("Incorrect response size from backend");
-			}
-			return responseBytes;
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using DorreTor.CertificatesBase;
 using DorreTor.OcspBase;
 using DorreTor.UtilAsn1Codec;
@@ -46,7 +47,7 @@ namespace OnlineSignerLocal.Tests.Asn1
         /// openssl answers the request from an index where the authentication certificate is
         /// revoked; returns the DER response.
         /// </summary>
-        static byte[] OpenSslResponse(string dir)
+        static byte[] OpenSslResponse(string dir, string options = "-resp_key_id")
         {
             var index = File.ReadAllLines(PkiFile("index.txt")).Select(line =>
             {
@@ -58,7 +59,7 @@ namespace OnlineSignerLocal.Tests.Asn1
             File.WriteAllLines(Path.Combine(dir, "index.txt"), index);
             File.WriteAllBytes(Path.Combine(dir, "req.der"), EncodeRequest(SignSerial, AuthSerial, UnknownSerial));
             OpenSsl($"ocsp -index index.txt -CA {PkiFile("ca.crt")} -rsigner {PkiFile("ocsp.crt")} -rkey {PkiFile("ocsp.key")} " +
-                    "-resp_key_id -ndays 1 -reqin req.der -respout resp.der", dir);
+                    $"{options} -ndays 1 -reqin req.der -respout resp.der", dir);
             return File.ReadAllBytes(Path.Combine(dir, "resp.der"));
         }
 
@@ -90,6 +91,41 @@ namespace OnlineSignerLocal.Tests.Asn1
             bytes[at + serial.Length - 1] ^= 1;
 
             Assert.Throws<OcspDataException>(() => new OcspResponse().Decode(new Asn1Block(bytes, bytes.Length)));
+        }
+
+        [Fact]
+        public void OpenSslResponsesByNameWithSha512OrWithoutCertificateAreCheckedAgainstTheirSigner()
+        {
+            var byName = OpenSslResponse(NewTempDir(), "-rmd sha512");
+            var response = new OcspResponse();
+            response.Decode(new Asn1Block(byName, byName.Length));
+            Assert.Contains("OCSP Responder", response.ResponderName);
+
+            var noCerts = OpenSslResponse(NewTempDir(), "-resp_key_id -resp_no_certs");
+            Assert.Throws<OcspDataException>(() => new OcspResponse().Decode(new Asn1Block(noCerts, noCerts.Length)));
+            new OcspResponse(PkiCert("ocsp")).Decode(new Asn1Block(noCerts, noCerts.Length));
+        }
+
+        /// <summary>
+        /// Two signers in one process, each response encoded, changed and encoded again.
+        /// </summary>
+        [Theory]
+        [InlineData("ca", "1.2.840.113549.1.1.13")]
+        [InlineData("ocsp", "1.2.840.113549.1.1.11")]
+        public void ResponseEncodedAgainAfterAChangeIsVerifiedByOpenSsl(string signer, string algorithm)
+        {
+            var dir = NewTempDir();
+            OpenSsl($"pkcs12 -export -in {signer}.crt -inkey {signer}.key -out {dir}/signer.pfx -passout pass:x -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            var response = new OcspResponse(new X509Certificate2(Path.Combine(dir, "signer.pfx"), "x")) { SignatureAlgorithm = new ObjectId(algorithm) };
+            foreach (var serial in new[] { SignSerial, AuthSerial })
+            {
+                response.Certs.Add(new OcspCertificateResponse(new CertID(PkiCert("ca"), new CertificateSerialNumber(serial), ObjectId.Sha1), new CertificateStatus(CertificateStatusType.Good)));
+                var block = new Asn1Block();
+                response.Encode(block);
+                File.WriteAllBytes(Path.Combine(dir, "resp.der"), block.GetBuffer());
+            }
+
+            Assert.Contains("Response verify OK", OpenSsl($"ocsp -respin resp.der -CAfile {PkiFile("ca.crt")}", dir));
         }
 
         internal static int IndexOf(byte[] haystack, byte[] needle)

@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using DorreTor.CertificatesBase;
 using DorreTor.Ocsp.Client;
+using DorreTor.OcspBase;
 using DorreTor.UtilAsn1Codec;
 using Xunit;
 using static OnlineSignerLocal.Tests.TestSupport;
@@ -30,6 +33,7 @@ namespace OnlineSignerLocal.Tests.Clients
 
             Assert.Equal(SignSerial, response.Cert.SerialNumber.ToString());
             Assert.Equal(CertificateStatusType.Good, response.RevocationStatus.Status);
+            Assert.Equal(CertificateStatusType.Good, new OcspClient { Server = _standIns.OcspUrl }.QueryOcspServer(SigningCertificateId()).RevocationStatus.Status);
         }
 
         [Fact]
@@ -43,6 +47,47 @@ namespace OnlineSignerLocal.Tests.Clients
 
             Assert.True(response.RevocationStatus.Revoked);
             Assert.Equal(RevocationReason.Superseded, response.RevocationStatus.Reason);
+        }
+
+        /// <summary>
+        /// Relays each request to the stand-in and its answer back chunked, typed text/plain on /text.
+        /// </summary>
+        HttpListener ChunkedRelay()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/");
+            free.Stop();
+            listener.Start();
+            Task.Run(() =>
+            {
+                for (;;)
+                {
+                    var context = listener.GetContext();
+                    var request = new MemoryStream();
+                    context.Request.InputStream.CopyTo(request);
+                    var answer = new OcspClient(_standIns.OcspUrl).QueryOcspServer(request.ToArray(), (int)request.Length);
+                    context.Response.ContentType = context.Request.Url.AbsolutePath == "/text" ? "text/plain" : "application/ocsp-response";
+                    context.Response.SendChunked = true;
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            });
+            return listener;
+        }
+
+        [Fact]
+        public void ChunkedAnswerIsReadAfterAnswersOfTheWrongType()
+        {
+            using (var relay = ChunkedRelay())
+            {
+                var url = new Uri(relay.Prefixes.First());
+                for (int i = 0; i < 3; i++)
+                    Assert.Throws<OcspNetworkException>(() => new OcspClient(new Uri(url, "text")).QueryOcspServer(SigningCertificateId()));
+
+                Assert.Equal(CertificateStatusType.Good, new OcspClient(url).QueryOcspServer(SigningCertificateId()).RevocationStatus.Status);
+            }
         }
 
         [Fact]
