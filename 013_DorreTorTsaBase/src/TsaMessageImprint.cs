@@ -23,6 +23,7 @@ namespace DorreTor.TsaBase
     public TsaMessageImprint(byte[] hashedMessage, int[] oidArray)
     {
       m_HashedMessage = hashedMessage;
+      m_AlgorithmId = new ObjectId(oidArray);
     }
 
     public ObjectId AlgorithmId {

@@ -72,6 +72,7 @@ namespace DorreTor.TsaBase
       buf.StartSequence();
       buf.AddInteger(m_Version);
       m_Imprint.Encode(buf);
+      if (m_TsaPolicy != null) buf.AddOid(m_TsaPolicy);
       if (m_Nonce != 0) buf.AddInteger(m_Nonce);
       if (m_CertificateRequired) {
         buf.AddBoolean(m_CertificateRequired);
@@ -103,7 +104,7 @@ namespace DorreTor.TsaBase
     public override string ToString()
     {
       var rv = new StringBuilder("Tsa request(");
-      rv.Append("\r\nImprint:").Append(Asn1Util.BytesToString(m_Imprint.HashedMessage, false));
+      rv.Append("\r\nImprint:").Append(Asn1Util.BytesToString(m_Imprint?.HashedMessage, false));
       rv.Append("\r\nNonce:").Append(Nonce);
       rv.Append(")");
       return rv.ToString();

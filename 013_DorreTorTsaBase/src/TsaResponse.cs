@@ -124,7 +124,9 @@ namespace DorreTor.TsaBase
           statusStringSeq.End();
         }
 
-        m_FailureType = (TsaFailureType) buf.ReadBitString();
+        if (buf.Location < seq.EndLocation) {
+          m_FailureType = (TsaFailureType) buf.ReadBitString();
+        }
       }
 
       seq.End();

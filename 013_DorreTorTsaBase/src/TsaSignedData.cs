@@ -56,11 +56,11 @@ namespace DorreTor.TsaBase
       // SignedData.version shall be 3
       buf.AddInteger(3);
 
-      // SignedData.digestAlgorithms contains SHA-1
+      // SignedData.digestAlgorithms contains the signer's digest algorithm
       buf.MarkFixup();
       buf.AddTag(Asn1Tag.Set);
       buf.StartSequence();
-      buf.AddOid(ObjectId.Sha1);
+      buf.AddOid(m_SignerInfo.Digest.AlgorithmId);
       buf.EndSequence();
       buf.PatchTagSize();
 
@@ -160,7 +160,7 @@ namespace DorreTor.TsaBase
       int startPos = buf.Location;
       EncodeTimeStampTokenInfo(buf);
 
-      using (var digester = MakeHashAlgorithm(m_DigestAlg)) {
+      using (var digester = MakeHashAlgorithm(m_SignerInfo.Digest.AlgorithmId)) {
         m_SignerInfo.Digest.HashedMessage = digester.ComputeHash(buf.GetBuffer(),
           startPos, buf.Location - startPos);
       }
@@ -220,8 +220,8 @@ namespace DorreTor.TsaBase
       // TSTInfo.version shall be 1.
       buf.AddInteger(1);
 
-      // TSTInfo.policy shall be a unique identifier referring to this baseline timestamp policy.
-      buf.AddOid(TsaRequest.TsaBaselinePolicy);
+      // TSTInfo.policy shall be the TSA policy, PolicyId (the baseline timestamp policy by default).
+      buf.AddOid(m_PolicyId);
 
       // TSTInfo.messageImprint shall be identical to the messageImprint from TimeStampReq (See 9.3).
       m_Imprint.Encode(buf);

@@ -39,7 +39,7 @@ namespace DorreTor.TsaBase
                 m_SigningCert = value;
                 m_SignerIdentifier = new TsaSignerIdentifier(value);
                 m_SigningCertHash = value.GetCertHash();
-                m_SignatureAlgorithm = new ObjectId(value.SignatureAlgorithm.Value);
+                m_SignatureAlgorithm = new ObjectId(value.PublicKey.Oid.Value);
             }
         }
 
@@ -161,7 +161,8 @@ namespace DorreTor.TsaBase
                     throw new TsaConfigurationException("Signing certificate does not have a private key");
                 }
 
-                using (AsymmetricAlgorithm key = this.m_SigningCert.PrivateKey)
+                // The certificate keeps its key object, so it is not disposed here.
+                AsymmetricAlgorithm key = this.m_SigningCert.PrivateKey;
                 {
                     RSACryptoServiceProvider rsa = key as RSACryptoServiceProvider;
                     if (null == rsa)
@@ -227,7 +228,7 @@ namespace DorreTor.TsaBase
                 return false;
             }
 
-            using (AsymmetricAlgorithm key = this.SigningCert.PublicKey.Key)
+            AsymmetricAlgorithm key = this.SigningCert.PublicKey.Key;
             {
                 RSA rsa = (RSA)key;
                 RSAParameters parms = rsa.ExportParameters(false);
@@ -238,7 +239,8 @@ namespace DorreTor.TsaBase
                 newparms.Modulus = parms.Modulus;
                 ret.ImportParameters(newparms);
 
-                using (HashAlgorithm hasher = TsaBaseUtil.MakeHashAlgorithm(this.m_SignatureAlgorithm))
+                using (ret)
+                using (HashAlgorithm hasher = TsaBaseUtil.MakeHashAlgorithm(this.m_Digest.AlgorithmId))
                 {
                     return ret.VerifyData(this.m_SignedAttrs, hasher, this.m_Signature);
                 }

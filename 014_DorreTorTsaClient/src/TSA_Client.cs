@@ -39,7 +39,7 @@ namespace DorreTor.Tsa.Client
 		{
 			string serverURL = "";
 
-			if (serverURL != null)
+			if (!string.IsNullOrEmpty(serverURL))
 				m_Server = new Uri(serverURL);
 		}
 		/// <summary>
@@ -108,59 +108,60 @@ namespace DorreTor.Tsa.Client
 			s.Write(requestBytes, 0, reqBlock.DataSize);
 			s.Close();
 
-			WebResponse response = webRequest.GetResponse();
-
-			// The reply must carry the time-stamp reply media type; anything else is rejected
-			// before the body is read.
-			if (response.ContentType != "application/timestamp-reply")
+			using (WebResponse response = webRequest.GetResponse())
 			{
-				throw new TsaNetworkException(
-					"Incorrect response type from backend: " + response.ContentType);
-			}
-
-			Stream responseStream = response.GetResponseStream();
-
-			byte[] resbuf = new byte[1024 * 5];
-			int resbufsize = 0;
-			byte[] buf = new byte[1024];
-			int cnt;
-
-			// The buffer starts at 5120 bytes and doubles when the next chunk would not fit. A
-			// chunk is at most 1024 bytes and the buffer is never smaller than 5120, so one
-			// doubling always makes room; for example, 5120 bytes read plus a 1024-byte chunk
-			// gives a 10240-byte buffer.
-			while ((cnt = responseStream.Read(buf, 0, 1024)) > 0)
-			{
-				if (resbufsize + cnt > resbuf.Length)
+				// The reply must carry the time-stamp reply media type; anything else is rejected
+				// before the body is read.
+				if (response.ContentType != "application/timestamp-reply")
 				{
-					byte[] tb = resbuf;
-					resbuf = new byte[resbuf.Length * 2];
-					Array.Copy(tb, resbuf, resbufsize);
+					throw new TsaNetworkException(
+						"Incorrect response type from backend: " + response.ContentType);
 				}
-				Array.Copy(buf, 0, resbuf, resbufsize, cnt);
-				resbufsize += cnt;
-			}
 
-			// ContentLength is -1 when the server sends no length header, so such a reply fails
-			// this check as well as a truncated one.
-			if (resbufsize != response.ContentLength)
-			{
-				throw new TsaNetworkException("Incorrect response length from backend:"
-					+resbufsize + "instead of "+response.ContentLength);
-			}
+				Stream responseStream = response.GetResponseStream();
 
-			try
-			{
-				Asn1Block ib = new Asn1Block(resbuf, resbufsize);
-				result.Decode(ib);
-			}
-			catch (Asn1Exception e)
-			{
-				// Keeps the decoder exception as the inner exception and adds a dump of the
-				// received bytes to help diagnose bad replies.
-				throw new TsaDataException(e, "Response from server could not be parsed.\r\n"
-					+"Inner exception: " + e.Message + "\r\n"
-					+"Response bytes: \r\n" + Asn1Util.BytesToString(resbuf));
+				byte[] resbuf = new byte[1024 * 5];
+				int resbufsize = 0;
+				byte[] buf = new byte[1024];
+				int cnt;
+
+				// The buffer starts at 5120 bytes and doubles when the next chunk would not fit. A
+				// chunk is at most 1024 bytes and the buffer is never smaller than 5120, so one
+				// doubling always makes room; for example, 5120 bytes read plus a 1024-byte chunk
+				// gives a 10240-byte buffer.
+				while ((cnt = responseStream.Read(buf, 0, 1024)) > 0)
+				{
+					if (resbufsize + cnt > resbuf.Length)
+					{
+						byte[] tb = resbuf;
+						resbuf = new byte[resbuf.Length * 2];
+						Array.Copy(tb, resbuf, resbufsize);
+					}
+					Array.Copy(buf, 0, resbuf, resbufsize, cnt);
+					resbufsize += cnt;
+				}
+
+				// ContentLength is -1 when the server sends no length header, so such a reply fails
+				// this check as well as a truncated one.
+				if (resbufsize != response.ContentLength)
+				{
+					throw new TsaNetworkException("Incorrect response length from backend:"
+						+resbufsize + "instead of "+response.ContentLength);
+				}
+
+				try
+				{
+					Asn1Block ib = new Asn1Block(resbuf, resbufsize);
+					result.Decode(ib);
+				}
+				catch (Asn1Exception e)
+				{
+					// Keeps the decoder exception as the inner exception and adds a dump of the
+					// received bytes to help diagnose bad replies.
+					throw new TsaDataException(e, "Response from server could not be parsed.\r\n"
+						+"Inner exception: " + e.Message + "\r\n"
+						+"Response bytes: \r\n" + Asn1Util.BytesToString(resbuf));
+				}
 			}
 
 		

@@ -4,6 +4,9 @@ using System.Linq;
 using System.Security.Cryptography;
 using DorreTor.TsaBase;
 using DorreTor.UtilAsn1Codec;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.X509;
 using Xunit;
 using static OnlineSignerLocal.Tests.TestSupport;
 
@@ -67,6 +70,33 @@ namespace OnlineSignerLocal.Tests.Asn1
         }
 
         [Fact]
+        public void RequestCarriesTheImprintAlgorithmAndThePolicy()
+        {
+            var sha512 = new[] { 2, 16, 840, 1, 101, 3, 4, 2, 3 };
+            var request = new TsaRequest(new TsaMessageImprint(new byte[64], sha512));
+
+            var response = Decode(OpenSslReply(request, out var queryText));
+
+            Assert.Contains("Hash Algorithm: sha512", queryText);
+            Assert.Contains("Policy OID: 0.4.0.2023.1.1", queryText);
+            Assert.Equal(new ObjectId(sha512), response.SignedData.Imprint.AlgorithmId);
+        }
+
+        /// <summary>
+        /// A status with no failure information: waiting, and a rejection with only its text.
+        /// </summary>
+        [Theory]
+        [InlineData(TsaResponseType.Waiting, "30053003020103")]
+        [InlineData(TsaResponseType.Rejection, "300A300802010230030C0178")]
+        public void StatusWithoutFailureInfoDecodes(TsaResponseType type, string hex)
+        {
+            var response = Decode(Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray());
+
+            Assert.Equal(type, response.ResponseType);
+            Assert.Equal((TsaFailureType)0, response.FailureType);
+        }
+
+        [Fact]
         public void RejectedOpenSslReplyDecodesWithFailure()
         {
             var response = Decode(OpenSslReply(NewRequest(new byte[16], Md5), out _));
@@ -78,15 +108,36 @@ namespace OnlineSignerLocal.Tests.Asn1
         }
 
         /// <summary>
-        /// The first commit's rule: CheckSignature knows SHA-1, sha1WithRSA and SHA-256 only, and
-        /// OpenSSL names rsaEncryption as the signature algorithm.
+        /// CheckSignature hashes with the signer's digest algorithm, so OpenSSL's rsaEncryption
+        /// signatures check.
         /// </summary>
         [Fact]
-        public void CheckSignatureRefusesTheRsaEncryptionAlgorithmOfOpenSslReplies()
+        public void CheckSignatureAcceptsOpenSslReplies()
         {
             var response = Decode(OpenSslReply(NewRequest(new byte[20], ObjectId.Sha1), out _));
 
-            Assert.Throws<TsaConfigurationException>(() => response.SignedData.CheckSignature());
+            Assert.True(response.SignedData.CheckSignature());
+        }
+
+        /// <summary>
+        /// Two tokens signed with one certificate object, each verified by BouncyCastle.
+        /// </summary>
+        [Fact]
+        public void TokensSignedWithOneCertificateVerify()
+        {
+            var cert = FromStore("5A1B2C3D4E5F6071000000000A11");
+            for (var i = 0; i < 2; i++)
+            {
+                var data = new TsaSignedData { Imprint = new TsaMessageImprint(new byte[20]) };
+                data.SignerInfo.SigningCert = cert;
+                data.SignerInfo.Digest.AlgorithmId = ObjectId.Sha1;
+                var block = new Asn1Block();
+                data.Encode(block);
+
+                var signer = new CmsSignedData(new Org.BouncyCastle.Asn1.Cms.ContentInfo(PkcsObjectIdentifiers.SignedData,
+                    Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(block.GetBuffer()))).GetSignerInfos().GetSigners().Single();
+                Assert.True(signer.Verify(new X509CertificateParser().ReadCertificate(cert.RawData)));
+            }
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using DorreTor.Tsa.Client;
 using DorreTor.TsaBase;
 using DorreTor.UtilAsn1Codec;
@@ -34,6 +36,22 @@ namespace OnlineSignerLocal.Tests.Clients
             Assert.Equal(TsaResponseType.Granted, response.ResponseType);
             Assert.Equal(hash, response.SignedData.Imprint.HashedMessage);
             Assert.Equal(request.Nonce, response.SignedData.Nonce);
+        }
+
+        /// <summary>
+        /// A client made without a server and given one later; each query releases its connection,
+        /// so more queries than the connections to one host all get their answers.
+        /// </summary>
+        [Fact]
+        public void ClientGivenItsServerLaterAnswersRepeatedQueries()
+        {
+            var client = new TsaClient { Server = _standIns.TsaUrl };
+            var request = new TsaRequest(new TsaMessageImprint(new byte[20]) { AlgorithmId = ObjectId.Sha1 });
+
+            var queries = Task.Run(() => Enumerable.Range(0, 4).Select(_ => client.QueryTsaServer(request).ResponseType).ToList());
+
+            Assert.True(queries.Wait(TimeSpan.FromSeconds(60)));
+            Assert.All(queries.Result, type => Assert.Equal(TsaResponseType.Granted, type));
         }
 
         [Fact]
