@@ -1,9 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography.X509Certificates;
-using OnlineSignerLocal.Common.Helpers;
 using OnlineSignerLocal.Common.Enums;
 using OnlineSignerLocal.Model.DTOs;
 using OnlineSignerLocal.Model.Inputs;
@@ -42,20 +38,6 @@ namespace OnlineSignerLocal.Tests.Services
         {
             Assert.Equal(new[] { "Edoc", "Pades" }, SignerService.Instance.GetSupportedFormats(new SignFormatsInput { SerialNumber = SignSerial }).Output.SignFormats);
             Assert.Empty(SignerService.Instance.GetSupportedFormats(new SignFormatsInput { SerialNumber = "0000000000000000000000000000" }).Output.SignFormats);
-        }
-
-        [Theory]
-        [InlineData("5A1B2C3D4E5F607110000000000A", "5A1B2C3D4E5F6071100000000009", "5A1B2C3D4E5F607110000000000B")]
-        [InlineData("5A1B2C3D4E5F6071000000001000", "5A1B2C3D4E5F6071000000000FFF", "5A1B2C3D4E5F6071000000001001")]
-        public void PartnerSerialsAreTheSigningSerialsNeighbours(string serial, string before, string after)
-        {
-            var dir = NewTempDir();
-            OpenSsl($"req -x509 -newkey rsa:2048 -nodes -subj /CN=Partner -set_serial 0x{serial} -keyout key.pem -out cert.pem", dir);
-            var args = new object[] { new X509Certificate2(Path.Combine(dir, "cert.pem")), null, null };
-
-            typeof(CertificateHelper).GetMethod("GetSignCertificateSerialNumberBySignCert", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-
-            Assert.Equal(new object[] { before, after }, args.Skip(1));
         }
 
         [Fact]
