@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using DorreTor.CertificatesBase;
 using DorreTor.Ocsp.Client;
@@ -54,11 +53,8 @@ namespace OnlineSignerLocal.Tests.Clients
         /// </summary>
         HttpListener ChunkedRelay()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
             var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/");
-            free.Stop();
+            listener.Prefixes.Add($"http://127.0.0.1:{FreePort()}/");
             listener.Start();
             Task.Run(() =>
             {

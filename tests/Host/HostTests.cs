@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using OnlineSignerLocal.Common.Resources;
@@ -21,10 +20,7 @@ namespace OnlineSignerLocal.Tests.Host
 
         public HostTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = TestSupport.FreePort();
             HostStartup.StartHosting("http://localhost", port.ToString());
             _url = $"http://localhost:{port}/api/v1/signer/";
         }
