@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the host program under Xvfb with the stand-ins it is configured for
-# (006_OnlineSignerLocalHost/App.config): the card stand-in (stubs/pki), the time-stamp server on
+# (OnlineSignerLocal.Host/App.config): the card stand-in (stubs/pki), the time-stamp server on
 # 127.0.0.1:8888, the update server on 127.0.0.1:8890 over .run/served, and netsh on PATH.
 #   ./start.sh          builds, starts everything in the background, waits for the REST API
 #   ./start.sh stop     stops what it started (and a host the Updater started again)
@@ -8,7 +8,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 ROOT=$PWD
 RUN=$ROOT/.run
-BIN=$ROOT/006_OnlineSignerLocalHost/bin/Debug/net48
+BIN=$ROOT/OnlineSignerLocal.Host/bin/Debug/net48
 export DISPLAY=:87
 stop() {
   [ -f "$RUN/pids" ] && xargs -r kill 2>/dev/null < "$RUN/pids" || true
@@ -20,7 +20,7 @@ if [ "${1:-}" = stop ]; then stop; exit 0; fi
 stop
 ./test.sh deps
 PKI=$(stubs/pki/make-pki.sh)
-dotnet build 006_OnlineSignerLocalHost -nologo -v q
+dotnet build OnlineSignerLocal.Host -nologo -v q
 mkdir -p "$RUN" "$BIN/Certificates"
 cp "$PKI/ca.crt" "$BIN/Certificates/TestRoot.cer"
 # the update server offers the version of the program folder unless an update was prepared
