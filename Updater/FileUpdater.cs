@@ -136,7 +136,7 @@ namespace Updater
             result += ":0.00}";
             result += unit;
 
-            return string.Format(result, source); ;
+            return string.Format(result, source);
         }
 
         private void DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)

@@ -34,7 +34,7 @@ namespace OnlineSignerLocal.Core.Logics
             // config entry fails the call instead of being returned.
             foreach (var item in supportedFormats)
             {
-                var signFormat = (SignFormats)Enum.Parse(typeof(SignFormats), item);
+                Enum.Parse(typeof(SignFormats), item);
             }
 
             // The null check comes after the loop above, which would already have failed on a null

@@ -19,7 +19,7 @@ namespace OnlineSignerLocal.Host.Helpers
             _result = result;
             _request = request;
 
-            _statusCode = (HttpStatusCode)(result.Error != null ? (int)result.Error.HttpStatusCode : 200);
+            _statusCode = result.Error != null ? (HttpStatusCode)result.Error.HttpStatusCode : HttpStatusCode.OK;
         }
 
         public HttpResponseMessage CreateResponse(HttpStatusCode statusCode, LogicResult<TOutput> result)
