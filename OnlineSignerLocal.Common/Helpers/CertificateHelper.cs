@@ -107,25 +107,25 @@ namespace OnlineSignerLocal.Common.Helpers
             // The partner is tried first at the serial just below, then just above, and finally as
             // the other of exactly two certificates sharing the subject name.
             GetSignCertificateSerialNumberBySignCert(result.SignCertificateFromStore, out string serialNumberBefore, out string serialNumberAfter);
-            var foundTwo = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumberBefore, false);
-            var foundThree = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumberAfter, false);
-            var foundFour = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, result.SignCertificateFromStore.SubjectName.Name, false);
+            var foundBefore = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumberBefore, false);
+            var foundAfter = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumberAfter, false);
+            var foundBySubject = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, result.SignCertificateFromStore.SubjectName.Name, false);
             store.Close();
 
             // A neighbouring serial counts only if its subject matches the signing certificate.
-            if (foundTwo.Count == 1 && foundTwo[0].Subject == result.SignCertificateFromStore.Subject)
+            if (foundBefore.Count == 1 && foundBefore[0].Subject == result.SignCertificateFromStore.Subject)
             {
-                result.AuthCertificateFromStore = foundTwo[0];
+                result.AuthCertificateFromStore = foundBefore[0];
                 return result;
             }
-            else if (foundThree.Count == 1 && foundThree[0].Subject == result.SignCertificateFromStore.Subject)
+            else if (foundAfter.Count == 1 && foundAfter[0].Subject == result.SignCertificateFromStore.Subject)
             {
-                result.AuthCertificateFromStore = foundThree[0];
+                result.AuthCertificateFromStore = foundAfter[0];
                 return result;
             }
-            else if (foundFour.Count == 2)
+            else if (foundBySubject.Count == 2)
             {
-                result.AuthCertificateFromStore = foundFour[0].SerialNumber == result.SignCertificateFromStore.SerialNumber ? foundFour[1] : foundFour[0];
+                result.AuthCertificateFromStore = foundBySubject[0].SerialNumber == result.SignCertificateFromStore.SerialNumber ? foundBySubject[1] : foundBySubject[0];
                 return result;
             }
             else

@@ -19,7 +19,7 @@ namespace OnlineSignerLocal.Service.Interfaces.ISignerServices
         /// Reads the certificates from store.
         /// </summary>
         /// <returns></returns>
-        LogicResult<ReadCertificatesFromStoreOutput> ReadCertificatesFromStore(Core.Interfaces.ISigner edocSigner = null);
+        LogicResult<ReadCertificatesFromStoreOutput> ReadCertificatesFromStore(Core.Interfaces.ISigner signer = null);
         /// <summary>
         /// Signs the formats.
         /// </summary>
