@@ -86,7 +86,7 @@ namespace DorreTor.eDocLib
         {
             if (_files.Count == 0)
                 return new ActionResult(ActionStatus.Error, EDocMessages.Sign_NoFiles);
-            if (!SignatureHelper.GetCertificatePrivateKeyTwo(sigOptions?.SigningCertificate))
+            if (!SignatureHelper.HasUsablePrivateKey(sigOptions?.SigningCertificate))
                 return new ActionResult(ActionStatus.Error, EDocMessages.Sign_NoPrivateKey);
             if (sigOptions.Level == SignatureLevel.BEST && string.IsNullOrEmpty(timeStampUrl))
                 return new ActionResult(ActionStatus.Error, EDocMessages.Sign_NoTimeStampUrl);

@@ -12,7 +12,7 @@ namespace DorreTor.eDocLib
         /// True when the certificate has an RSA private key that can be opened for signing; a
         /// key that cannot be reached counts as unusable rather than throwing.
         /// </summary>
-        public static bool GetCertificatePrivateKeyTwo(X509Certificate2 certificate)
+        public static bool HasUsablePrivateKey(X509Certificate2 certificate)
         {
             if (certificate == null || !certificate.HasPrivateKey)
                 return false;

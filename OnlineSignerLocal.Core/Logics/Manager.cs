@@ -86,10 +86,10 @@ namespace OnlineSignerLocal.Core.Logics
                         // from config, on top of the store filters above.
                         if (IsSignCertificate(sertif, clientSignPolicyOid, splittedIssuers))
                         {
-                            var controlPrivateKey = SignatureHelper.GetCertificatePrivateKeyTwo(sertif);
+                            var hasUsablePrivateKey = SignatureHelper.HasUsablePrivateKey(sertif);
 
                             // Only certificates with a usable private key are listed.
-                            if (controlPrivateKey)
+                            if (hasUsablePrivateKey)
                             {
                                 result.Add(new Model.DTOs.CertificateDto
                                 {

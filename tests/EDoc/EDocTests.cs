@@ -175,8 +175,8 @@ namespace OnlineSignerLocal.Tests.EDoc
         [Fact]
         public void PrivateKeyIsUsableOnlyWhenTheCertificateHasOne()
         {
-            Assert.True(SignatureHelper.GetCertificatePrivateKeyTwo(SignCertificate));
-            Assert.False(SignatureHelper.GetCertificatePrivateKeyTwo(PkiCert("ca")));
+            Assert.True(SignatureHelper.HasUsablePrivateKey(SignCertificate));
+            Assert.False(SignatureHelper.HasUsablePrivateKey(PkiCert("ca")));
         }
     }
 }
