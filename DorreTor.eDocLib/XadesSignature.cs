@@ -237,7 +237,7 @@ namespace DorreTor.eDocLib
             if (!response.Success)
                 throw new EDocException(string.Format(EDocMessages.Sign_TimeStampRefused, response.FailureType));
 
-            var unsigned = Add(Add((XmlElement)signature.SelectSingleNode(PropertiesPath.TrimEnd('/'), ns), Xades, "UnsignedProperties"),
+            var unsigned = Add(Add(signature.SelectSingleNode(PropertiesPath.TrimEnd('/'), ns), Xades, "UnsignedProperties"),
                 Xades, "UnsignedSignatureProperties");
             var stamp = Add(unsigned, Xades, "SignatureTimeStamp");
             stamp.SetAttribute("Id", id + "-TimeStamp");
