@@ -14,7 +14,7 @@ namespace PadesSignerLib
         /// <summary>
         /// The TsaClient value and the other settings are copied into this object at each Sign.
         /// </summary>
-        private PRILERO digitalSigner = new PRILERO();
+        private DigitalSigner digitalSigner = new DigitalSigner();
 
         public CustomDigitalSigner(ISigner signer, ITsaClient tsa)
         {

@@ -24,7 +24,7 @@ namespace PadesSignerLib.Internal
     /// signed attributes and returns their RSA signature with SHA-256, as the ISigner that
     /// PadesLibrary makes ("SHA-256") gives it.
     /// </summary>
-    internal class PRILERO
+    internal class DigitalSigner
     {
         public ITsaClient TsaClient { get; set; }
         public bool Detached { get; set; }
