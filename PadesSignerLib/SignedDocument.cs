@@ -158,7 +158,7 @@ namespace PadesSignerLib
                 // prendo l'oggetto SignedData
                 SignedData sd = SignedData.GetInstance(ci.Content);
                 // prendo l'oggetto EncapsulatedContentInfo
-                byte[] buffer = ((Asn1Encodable)sd.EncapContentInfo.Content.ToAsn1Object()).GetEncoded();
+                byte[] buffer = sd.EncapContentInfo.Content.ToAsn1Object().GetEncoded();
 
                 // The encapsulated content is the OCTET STRING holding the signed bytes; its
                 // explicit tag was already taken off when the CMS was parsed.
@@ -294,8 +294,8 @@ namespace PadesSignerLib
             // cerco il certificato
             // costruisco il selettore
             X509CertStoreSelector selector = new X509CertStoreSelector();
-            selector.Issuer = ((X509CertStoreSelector)signer.SignerID).Issuer;
-            selector.SerialNumber = ((X509CertStoreSelector)signer.SignerID).SerialNumber;
+            selector.Issuer = signer.SignerID.Issuer;
+            selector.SerialNumber = signer.SignerID.SerialNumber;
             // prendo i certificati corrispondenti al selettore
             ICollection<X509Certificate> certCollection = new List<X509Certificate>(cmsCertificates.EnumerateMatches(selector));
             // If several certificates match, only the first one found is returned. If none match,
