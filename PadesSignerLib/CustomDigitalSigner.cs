@@ -52,8 +52,7 @@ namespace PadesSignerLib
             digitalSigner.Cades = Cades;
             digitalSigner.AddCaCertificate = AddCaCertificate;
             digitalSigner.Detached = Detached;
-            byte[] cmsContent = digitalSigner.Sign(data, cert, SignByMsCertificate, false);
-            return SignedDocument.FromByteArray(cmsContent);
+            return SignedDocument.FromByteArray(digitalSigner.Sign(data, cert, SignByMsCertificate, false));
         }
     }
 }

@@ -256,9 +256,6 @@ namespace PadesSignerLib
 
             if (SignatureImg != null) img = Image.GetInstance((byte[])new System.Drawing.ImageConverter().ConvertTo(SignatureImg, typeof(byte[])));
 
-            // The original file length is read here but is not used below.
-            long fileLength = reader.FileLength;
-
             // Only the signer certificate goes into the chain given to iText. Intermediate and
             // root certificates are not added here, so any CA certificate depends on
             // AddCaCertificate in the external signer.

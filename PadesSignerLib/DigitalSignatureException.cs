@@ -138,8 +138,7 @@ public class DigitalSignatureException : Exception {
     /// </summary>
     public static string GetErrorString(int nErr)
     {
-        DigitalSignatureException dse = new DigitalSignatureException(nErr);
-        return dse.ErrorString;
+        return new DigitalSignatureException(nErr).ErrorString;
     }
 }
 }

@@ -102,9 +102,7 @@ namespace PadesSignerLib
             get
             {
                 List<SignerData> signers = new List<SignerData>();
-                SignerInformationStore signerStore = this.signedData.GetSignerInfos();
-                ICollection<SignerInformation> c = signerStore.GetSigners();
-                foreach (SignerInformation signer in c)
+                foreach (SignerInformation signer in this.signedData.GetSignerInfos().GetSigners())
                 {
                     signers.Add(new SignerData(signer, this.signedData));
                 }
@@ -121,9 +119,8 @@ namespace PadesSignerLib
         {
             get
             {
-                List<SignerData> signers = this.Signers;
                 // Only the first signer is checked. A CMS with no signers throws here.
-                return signers[0].IsCades;
+                return this.Signers[0].IsCades;
             }
         }
 
@@ -241,8 +238,7 @@ namespace PadesSignerLib
 
             try
             {
-                bool res = signer.Verify(cert);
-                toReturn = res;
+                toReturn = signer.Verify(cert);
             }
             catch (Exception ex)
             {
