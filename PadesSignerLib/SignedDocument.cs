@@ -102,9 +102,7 @@ namespace PadesSignerLib
             get
             {
                 List<SignerData> signers = new List<SignerData>();
-                SignerInformationStore signerStore = this.signedData.GetSignerInfos();
-                ICollection<SignerInformation> c = signerStore.GetSigners();
-                foreach (SignerInformation signer in c)
+                foreach (SignerInformation signer in this.signedData.GetSignerInfos().GetSigners())
                 {
                     signers.Add(new SignerData(signer, this.signedData));
                 }
@@ -121,9 +119,8 @@ namespace PadesSignerLib
         {
             get
             {
-                List<SignerData> signers = this.Signers;
                 // Only the first signer is checked. A CMS with no signers throws here.
-                return signers[0].IsCades;
+                return this.Signers[0].IsCades;
             }
         }
 
@@ -158,7 +155,7 @@ namespace PadesSignerLib
                 // prendo l'oggetto SignedData
                 SignedData sd = SignedData.GetInstance(ci.Content);
                 // prendo l'oggetto EncapsulatedContentInfo
-                byte[] buffer = ((Asn1Encodable)sd.EncapContentInfo.Content.ToAsn1Object()).GetEncoded();
+                byte[] buffer = sd.EncapContentInfo.Content.ToAsn1Object().GetEncoded();
 
                 // The encapsulated content is the OCTET STRING holding the signed bytes; its
                 // explicit tag was already taken off when the CMS was parsed.
@@ -241,8 +238,7 @@ namespace PadesSignerLib
 
             try
             {
-                bool res = signer.Verify(cert);
-                toReturn = res;
+                toReturn = signer.Verify(cert);
             }
             catch (Exception ex)
             {
@@ -294,8 +290,8 @@ namespace PadesSignerLib
             // cerco il certificato
             // costruisco il selettore
             X509CertStoreSelector selector = new X509CertStoreSelector();
-            selector.Issuer = ((X509CertStoreSelector)signer.SignerID).Issuer;
-            selector.SerialNumber = ((X509CertStoreSelector)signer.SignerID).SerialNumber;
+            selector.Issuer = signer.SignerID.Issuer;
+            selector.SerialNumber = signer.SignerID.SerialNumber;
             // prendo i certificati corrispondenti al selettore
             ICollection<X509Certificate> certCollection = new List<X509Certificate>(cmsCertificates.EnumerateMatches(selector));
             // If several certificates match, only the first one found is returned. If none match,
