@@ -121,10 +121,10 @@ namespace OnlineSignerLocal.Core.Logics
                 AddCACertificate = true,
                 SignatureContact = "OnlineSigner V2",
                 SignatureOnPage = 1,
-                SignaturePositionLowerLeftX = -1,
-                SignaturePositionLowerLeftY = -1,
-                SignaturePositionUpperRightX = -1,
-                SignaturePositionUpperRightY = -1,
+                SignaturePositionLowerLeftX = CustomPdfSigner.Auto,
+                SignaturePositionLowerLeftY = CustomPdfSigner.Auto,
+                SignaturePositionUpperRightX = CustomPdfSigner.Auto,
+                SignaturePositionUpperRightY = CustomPdfSigner.Auto,
                 FontSize = 10f,
                 SignatureVisible = false
             };
