@@ -91,7 +91,7 @@ namespace DorreTor.TsaBase
       m_CertificateRequired = false;
       if (buf.Location != buf.DataSize && buf.PeekTag() == Asn1Tag.OID)
         m_TsaPolicy = buf.ReadOid();
-      if (buf.Location != buf.DataSize && buf.PeekTag() == Asn1Tag.INTEGER)
+      if (buf.Location != buf.DataSize && buf.PeekTag() == Asn1Tag.Integer)
         m_Nonce = buf.ReadInteger();
       if (buf.Location != buf.DataSize && buf.PeekTag() == Asn1Tag.BOOLEAN) {
         m_CertificateRequired = buf.ReadBoolean();

@@ -75,7 +75,7 @@ namespace DorreTor.TsaBase
     {
       buf.StartSequence();
       buf.AddOid(SignedDataOid);
-      buf.StartExplicit(Asn1Tag.ContextSpecificC0);
+      buf.StartExplicit(Asn1Tag.Cons0);
       EncodeSignedData(buf);
       buf.EndExplicit();
       buf.EndSequence();
@@ -89,7 +89,7 @@ namespace DorreTor.TsaBase
         if (m_StatusStrings.Count != 0) {
           buf.StartSequence();
           foreach (string s in m_StatusStrings) {
-            buf.AddTaggedData(Asn1Tag.UTF8STRING, s);
+            buf.AddTaggedData(Asn1Tag.Utf8String, s);
           }
           buf.EndSequence();
         }
@@ -118,7 +118,7 @@ namespace DorreTor.TsaBase
           var statusStringSeq = new Asn1SequenceDecoder(buf);
 
           do {
-            m_StatusStrings.Add(buf.ReadAsString(Asn1Tag.UTF8STRING));
+            m_StatusStrings.Add(buf.ReadAsString(Asn1Tag.Utf8String));
           } while (buf.Location < statusStringSeq.EndLocation);
 
           statusStringSeq.End();
@@ -142,7 +142,7 @@ namespace DorreTor.TsaBase
           tstInfoId, SignedDataOid);
       }
 
-      buf.SkipTag(Asn1Tag.ContextSpecificC0);
+      buf.SkipTag(Asn1Tag.Cons0);
       DecodeSignedData(buf);
       timeStampSeq.End();
     }

@@ -136,7 +136,7 @@ namespace DorreTor.TsaBase
       var buf = new Asn1Block();
       buf.StartSequence();
       buf.AddOid(SignedDataOid);
-      buf.StartExplicit(Asn1Tag.ContextSpecificC0);
+      buf.StartExplicit(Asn1Tag.Cons0);
       buf.AddData(m_RawData);
       buf.EndExplicit();
       buf.EndSequence();
@@ -152,10 +152,10 @@ namespace DorreTor.TsaBase
       buf.AddOid(TimestampInfoOid);
 
       // EncapsulatedContentInfo.eContent shall be an OCTET STRING containing the TSTInfo data structure
-      buf.StartExplicit(Asn1Tag.ContextSpecificC0);
+      buf.StartExplicit(Asn1Tag.Cons0);
 
       buf.MarkFixup();
-      buf.AddTag(Asn1Tag.OCTETSTRING);
+      buf.AddTag(Asn1Tag.OctetString);
 
       int startPos = buf.Location;
       EncodeTimeStampTokenInfo(buf);
@@ -184,8 +184,8 @@ namespace DorreTor.TsaBase
       }
 
       // EncapsulatedContentInfo.eContent shall be an OCTET STRING containing the TSTInfo data structure.
-      buf.SkipTag(Asn1Tag.ContextSpecificC0);
-      buf.SkipTag(Asn1Tag.OCTETSTRING);
+      buf.SkipTag(Asn1Tag.Cons0);
+      buf.SkipTag(Asn1Tag.OctetString);
 
       DecodeTimeStampTokenInfo(buf);
       seqSeq.End();
@@ -199,13 +199,13 @@ namespace DorreTor.TsaBase
       buf.AddData(SignerInfo.SigningCert.RawData);
       buf.EndSequence();
 
-      buf.EndImplicit(Asn1Tag.ContextSpecificC0);
+      buf.EndImplicit(Asn1Tag.Cons0);
     }
 
     void DecodeCertificates(Asn1Block buf)
     {
-      if ((int) buf.PeekTag() == (int) Asn1Tag.ContextSpecificC0) {
-        var implicitSeqSeq = new Asn1SequenceDecoder(buf, Asn1Tag.ContextSpecificC0);
+      if ((int) buf.PeekTag() == (int) Asn1Tag.Cons0) {
+        var implicitSeqSeq = new Asn1SequenceDecoder(buf, Asn1Tag.Cons0);
         var encodedCert = buf.ReadWithTag(Asn1Tag.Sequence);
         SignerInfo.SigningCert = new X509Certificate2(encodedCert);
         implicitSeqSeq.End();
@@ -262,7 +262,7 @@ namespace DorreTor.TsaBase
 
       // TSTInfo.serialNumber shall be a positive integer assigned by the TSA to each
       // TimeStampToken itself that shall be unique for each TimeStampToken
-      m_SerialNumber = buf.Read(Asn1Tag.INTEGER);
+      m_SerialNumber = buf.Read(Asn1Tag.Integer);
 
       // TSTInfo.genTime shall be in UTC, i.e. "Z" rather than "+0000" seconds
       m_Time = buf.ReadGeneralTime();
@@ -274,7 +274,7 @@ namespace DorreTor.TsaBase
 
 
       // TSTInfo.nonce shall be equal to the nonce provided in the TimeStampReq (See 9.3).
-      if (buf.PeekTag() == Asn1Tag.INTEGER) {
+      if (buf.PeekTag() == Asn1Tag.Integer) {
         m_Nonce = buf.ReadInteger();
       }
 

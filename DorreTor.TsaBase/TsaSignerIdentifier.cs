@@ -55,7 +55,7 @@ namespace DorreTor.TsaBase
         cert.End();
       }
       else {
-        m_SubjectKeyIdentifier = buf.Read(Asn1Tag.OCTETSTRING);
+        m_SubjectKeyIdentifier = buf.Read(Asn1Tag.OctetString);
       }
     }
 

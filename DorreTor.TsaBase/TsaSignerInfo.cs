@@ -81,7 +81,7 @@ namespace DorreTor.TsaBase
 
         private void EncodeAttributes(Asn1Block buf)
         {
-            buf.StartExplicit(Asn1Tag.ContextSpecific0);
+            buf.StartExplicit(Asn1Tag.Cons0);
             buf.StartSequence();
 
             buf.AddOid(TsaBaseUtil.AttrContentTypeOid);
@@ -118,7 +118,7 @@ namespace DorreTor.TsaBase
 
         private void DecodeAttributes(Asn1Block buf)
         {
-            Asn1SequenceDecoder seq = new Asn1SequenceDecoder(buf, Asn1Tag.ContextSpecific0);
+            Asn1SequenceDecoder seq = new Asn1SequenceDecoder(buf, Asn1Tag.Cons0);
             seq.End();
         }
 

@@ -250,7 +250,7 @@ namespace DorreTor.eDocLib
             var buffer = new Asn1Block(token, token.Length);
             var contentInfo = new Asn1SequenceDecoder(buffer);
             Require(buffer.ReadOid().Equals(SignedDataOid), "The time-stamp is not a signed-data token.");
-            buffer.SkipTag(Asn1Tag.ContextSpecificC0);
+            buffer.SkipTag(Asn1Tag.Cons0);
             var signedData = new TsaSignedData();
             signedData.Decode(buffer);
             contentInfo.End();
