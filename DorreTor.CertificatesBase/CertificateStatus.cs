@@ -183,7 +183,7 @@ namespace DorreTor.CertificatesBase
                 case CertificateStatusType.Revoked:
                     buf.StartImplicit();
                     EncodeRevokedInfo(buf);
-                    buf.EndImplicit((Asn1Tag)0xA1);
+                    buf.EndImplicit(Asn1Tag.Cons1);
                     break;
             }
         }
@@ -196,7 +196,7 @@ namespace DorreTor.CertificatesBase
         {
             buf.StartSequence();
             buf.AddGeneralizedTime(RevocationTime);
-            buf.StartExplicit((Asn1Tag)0xA0);
+            buf.StartExplicit(Asn1Tag.Cons0);
             var val = new byte[]{(byte)Reason};
             buf.AddTaggedData(Asn1Tag.Enumerated, val);
             buf.EndExplicit();
@@ -227,7 +227,7 @@ namespace DorreTor.CertificatesBase
                     RevocationTime = buf.ReadGeneralTime();
                     if (buf.Location < end)
                     {
-                        if (buf.SkipTag() != (Asn1Tag)0xA0)
+                        if (buf.SkipTag() != Asn1Tag.Cons0)
                         {
                             throw new Asn1Exception("Invalid Certificate status encoding");
                         }

@@ -148,7 +148,7 @@ namespace DorreTor.TsaBase
             //
             
             byte[] saveAttrs = buf.GetBytes(startAttrPos, attrSize);
-            saveAttrs[0] = 0x31;
+            saveAttrs[0] = (byte)Asn1Tag.Set;
 
             buf.StartSequence();
             buf.AddOid(m_SignatureAlgorithm);
@@ -207,7 +207,7 @@ namespace DorreTor.TsaBase
             int startAttrPos = buf.Location;
             DecodeAttributes(buf);
             m_SignedAttrs = buf.GetBytes(startAttrPos, buf.Location - startAttrPos);
-            m_SignedAttrs[0] = 0x31;
+            m_SignedAttrs[0] = (byte)Asn1Tag.Set;
 
             Asn1SequenceDecoder signSeq = new Asn1SequenceDecoder(buf);
             m_SignatureAlgorithm = buf.ReadOid();
