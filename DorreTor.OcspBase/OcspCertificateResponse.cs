@@ -148,7 +148,7 @@ namespace DorreTor.OcspBase
 			if (buf.Location!=endOfDecoding.EndLocation)
 			{
 				Asn1Tag t=buf.PeekTag();
-				if ((byte)t==(byte)Asn1Tag.Cons0) // income as `[0] EXPLICIT' (see rfc)
+				if (t==Asn1Tag.Cons0) // income as `[0] EXPLICIT' (see rfc)
 				{
 					buf.SkipTag();
 					m_NextUpdate=buf.ReadGeneralTime();
@@ -158,7 +158,7 @@ namespace DorreTor.OcspBase
 			if (buf.Location!=endOfDecoding.EndLocation)
 			{
 				Asn1Tag t=buf.PeekTag();
-				if ((byte)t==(byte)Asn1Tag.Cons1) // income as `[1] EXPLICIT SEQUENCE OF', (this stuff is not specified in rfc, in openca implementation this frag comes )
+				if (t==Asn1Tag.Cons1) // income as `[1] EXPLICIT SEQUENCE OF', (this stuff is not specified in rfc, in openca implementation this frag comes )
 				{
 					buf.SkipTag();
 					DecodeExtensions(buf);

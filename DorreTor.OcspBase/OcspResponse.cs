@@ -508,7 +508,7 @@ namespace DorreTor.OcspBase
 			if (buf.Location!=end.EndLocation)
 			{
 				Asn1Tag t=buf.PeekTag();
-				if ((byte)t==(byte)Asn1Tag.Cons0)
+				if (t==Asn1Tag.Cons0)
 				{
 					// skip the explicit tag
 					buf.SkipTag();

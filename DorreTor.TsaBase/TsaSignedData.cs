@@ -204,7 +204,7 @@ namespace DorreTor.TsaBase
 
     void DecodeCertificates(Asn1Block buf)
     {
-      if ((int) buf.PeekTag() == (int) Asn1Tag.Cons0) {
+      if (buf.PeekTag() == Asn1Tag.Cons0) {
         var implicitSeqSeq = new Asn1SequenceDecoder(buf, Asn1Tag.Cons0);
         var encodedCert = buf.ReadWithTag(Asn1Tag.Sequence);
         SignerInfo.SigningCert = new X509Certificate2(encodedCert);
