@@ -197,8 +197,7 @@ namespace DorreTor.CertificatesBase
             buf.StartSequence();
             buf.AddGeneralizedTime(RevocationTime);
             buf.StartExplicit(Asn1Tag.Cons0);
-            var val = new byte[]{(byte)Reason};
-            buf.AddTaggedData(Asn1Tag.Enumerated, val);
+            buf.AddTaggedData(Asn1Tag.Enumerated, new byte[]{(byte)Reason});
             buf.EndExplicit();
             buf.EndSequence();
         }

@@ -147,8 +147,7 @@ namespace DorreTor.OcspBase
 			m_ThisUpdate=buf.ReadGeneralTime();
 			if (buf.Location!=endOfDecoding.EndLocation)
 			{
-				Asn1Tag t=buf.PeekTag();
-				if (t==Asn1Tag.Cons0) // income as `[0] EXPLICIT' (see rfc)
+				if (buf.PeekTag()==Asn1Tag.Cons0) // income as `[0] EXPLICIT' (see rfc)
 				{
 					buf.SkipTag();
 					m_NextUpdate=buf.ReadGeneralTime();
@@ -157,8 +156,7 @@ namespace DorreTor.OcspBase
 
 			if (buf.Location!=endOfDecoding.EndLocation)
 			{
-				Asn1Tag t=buf.PeekTag();
-				if (t==Asn1Tag.Cons1) // income as `[1] EXPLICIT SEQUENCE OF', (this stuff is not specified in rfc, in openca implementation this frag comes )
+				if (buf.PeekTag()==Asn1Tag.Cons1) // income as `[1] EXPLICIT SEQUENCE OF', (this stuff is not specified in rfc, in openca implementation this frag comes )
 				{
 					buf.SkipTag();
 					DecodeExtensions(buf);

@@ -99,18 +99,15 @@ namespace DorreTor.OcspBase
 		{
 			var endOfDecoding=new Asn1SequenceDecoder(buf);
 			// skip the optional [0]
-			int tagLocation;
-			int tagSize;
-			Asn1Tag tag=Asn1Tag.Cons0;
-			tag=buf.PeekTag();
+			Asn1Tag tag=buf.PeekTag();
 			if (tag==Asn1Tag.Cons0)
 			{
-				buf.DecodeNext(out tag, out tagLocation, out tagSize);
+				buf.DecodeNext(out tag, out _, out _);
 				tag=buf.PeekTag();
 			}
 			if (tag==Asn1Tag.Cons1)
 			{
-				buf.DecodeNext(out tag, out tagLocation, out tagSize);
+				buf.DecodeNext(out tag, out _, out _);
 				tag=buf.PeekTag();
 			}
 			DecodeRequestList(buf);

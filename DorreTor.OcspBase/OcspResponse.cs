@@ -507,17 +507,13 @@ namespace DorreTor.OcspBase
 			// next should be a cert list (optional)
 			if (buf.Location!=end.EndLocation)
 			{
-				Asn1Tag t=buf.PeekTag();
-				if (t==Asn1Tag.Cons0)
+				if (buf.PeekTag()==Asn1Tag.Cons0)
 				{
 					// skip the explicit tag
 					buf.SkipTag();
 					var start=new Asn1SequenceDecoder(buf);
 					int certStart=buf.Location;
-					Asn1Tag tag;
-					int p1;
-					int p2;
-					buf.DecodeNext(out tag, out p1, out p2);
+					buf.DecodeNext(out _, out _, out _);
 					m_SigningCertBytes=buf.GetBytes(certStart, buf.Location-certStart);
 					m_SigningCert=new X509Certificate2(m_SigningCertBytes);
 					start.End();
@@ -585,8 +581,7 @@ namespace DorreTor.OcspBase
 		public void Encode(Asn1Block buf)
 		{
 			buf.StartSequence();
-			byte[] value=new[] {(byte) Status};
-			buf.AddTaggedData(Asn1Tag.Enumerated, value);
+			buf.AddTaggedData(Asn1Tag.Enumerated, new[] {(byte) Status});
 
 			// optional positive response
 			if (Status==OcspResponseType.Good)

@@ -268,9 +268,8 @@ namespace DorreTor.TsaBase
       m_Time = buf.ReadGeneralTime();
 
       // Skip accuracy and ordering fields.
-      int extSeqStart, extSeqLen;
-      if (buf.PeekTag() == Asn1Tag.Sequence) buf.Get(Asn1Tag.Sequence, out extSeqStart, out extSeqLen);
-      if (buf.PeekTag() == Asn1Tag.BOOLEAN) buf.Get(Asn1Tag.BOOLEAN, out extSeqStart, out extSeqLen);
+      if (buf.PeekTag() == Asn1Tag.Sequence) buf.Get(Asn1Tag.Sequence, out _, out _);
+      if (buf.PeekTag() == Asn1Tag.BOOLEAN) buf.Get(Asn1Tag.BOOLEAN, out _, out _);
 
 
       // TSTInfo.nonce shall be equal to the nonce provided in the TimeStampReq (See 9.3).
