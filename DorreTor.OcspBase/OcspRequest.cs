@@ -79,8 +79,8 @@ namespace DorreTor.OcspBase
 
 		private void DecodeNonceExtension(Asn1Block buf)
 		{
-			byte[] prologue=buf.Read(Asn1Tag.Cons2);
-			Asn1Block block=new Asn1Block(prologue, prologue.Length);
+			byte[] extensions=buf.Read(Asn1Tag.Cons2);
+			Asn1Block block=new Asn1Block(extensions, extensions.Length);
 			var endOfExtensions=new Asn1SequenceDecoder(block);
 			while (block.Location< endOfExtensions.EndLocation)
 			{

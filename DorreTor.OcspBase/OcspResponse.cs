@@ -511,12 +511,12 @@ namespace DorreTor.OcspBase
 				{
 					// skip the explicit tag
 					buf.SkipTag();
-					var start=new Asn1SequenceDecoder(buf);
+					var certList=new Asn1SequenceDecoder(buf);
 					int certStart=buf.Location;
 					buf.DecodeNext(out _, out _, out _);
 					m_SigningCertBytes=buf.GetBytes(certStart, buf.Location-certStart);
 					m_SigningCert=new X509Certificate2(m_SigningCertBytes);
-					start.End();
+					certList.End();
 				}
 			}
 			byte[] tmp=m_Signature;

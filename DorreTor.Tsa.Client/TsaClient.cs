@@ -16,7 +16,7 @@ namespace DorreTor.Tsa.Client
 	{
 		Uri Server { set; }
 		X509Certificate2 ClientCert { set; }
-		TsaResponse QueryTsaServer(TsaRequest ocspReq);
+		TsaResponse QueryTsaServer(TsaRequest tsaReq);
 	}
 	
 	/// <summary>

@@ -40,12 +40,12 @@ namespace DorreTor.TsaBase
 
     public void Decode(Asn1Block buf)
     {
-      var rv = new Asn1SequenceDecoder(buf);
-      var m = new Asn1SequenceDecoder(buf);
+      var imprintSeq = new Asn1SequenceDecoder(buf);
+      var algorithmSeq = new Asn1SequenceDecoder(buf);
       m_AlgorithmId = buf.ReadOid();
-      m.End();
+      algorithmSeq.End();
       m_HashedMessage = buf.ReadOctetString();
-      rv.End();
+      imprintSeq.End();
     }
 
     public void Encode(Asn1Block buf)

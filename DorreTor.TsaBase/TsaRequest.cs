@@ -82,7 +82,7 @@ namespace DorreTor.TsaBase
 
     public void Decode(Asn1Block buf)
     {
-      var seqSeq = new Asn1SequenceDecoder(buf);
+      var requestSeq = new Asn1SequenceDecoder(buf);
       m_Version = buf.ReadInteger();
       m_Imprint = new TsaMessageImprint();
       m_Imprint.Decode(buf);
@@ -96,7 +96,7 @@ namespace DorreTor.TsaBase
       if (buf.Location != buf.DataSize && buf.PeekTag() == Asn1Tag.BOOLEAN) {
         m_CertificateRequired = buf.ReadBoolean();
       }
-      seqSeq.End();
+      requestSeq.End();
     }
 
     #endregion

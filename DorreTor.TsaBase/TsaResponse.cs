@@ -135,11 +135,11 @@ namespace DorreTor.TsaBase
     void DecodeTimeStampToken(Asn1Block buf)
     {
       var timeStampSeq = new Asn1SequenceDecoder(buf);
-      var tstInfoId = buf.ReadOid();
-      if (!tstInfoId.Equals(SignedDataOid)) {
-        LoggerFormat.StoreLogs($"Incorrect oid in time stamp token: '{tstInfoId}'. Expected id-signedData ({SignedDataOid})", LogLevel.ERROR);
+      var contentType = buf.ReadOid();
+      if (!contentType.Equals(SignedDataOid)) {
+        LoggerFormat.StoreLogs($"Incorrect oid in time stamp token: '{contentType}'. Expected id-signedData ({SignedDataOid})", LogLevel.ERROR);
         throw new TsaDataException("Incorrect oid in time stamp token: '{0}'. Expected id-signedData ({1})",
-          tstInfoId, SignedDataOid);
+          contentType, SignedDataOid);
       }
 
       buf.SkipTag(Asn1Tag.Cons0);

@@ -83,10 +83,10 @@ namespace DorreTor.TsaBase
 
     public void Decode(Asn1Block buf)
     {
-      var s = buf.Location;
+      var start = buf.Location;
 
       // SignedData shall conform to CMS syntax (IETF RFC 3852).
-      var seqSeq = new Asn1SequenceDecoder(buf);
+      var signedDataSeq = new Asn1SequenceDecoder(buf);
 
       // SignedData.version shall be 3
       var version = buf.ReadInteger();
@@ -115,9 +115,9 @@ namespace DorreTor.TsaBase
       signerInfoSeq.End();
 
       // End of SignedData
-      seqSeq.End();
+      signedDataSeq.End();
 
-      m_RawData = buf.GetBytes(s, buf.Location - s);
+      m_RawData = buf.GetBytes(start, buf.Location - start);
     }
 
     #endregion
@@ -174,7 +174,7 @@ namespace DorreTor.TsaBase
     void DecodeContentInfo(Asn1Block buf)
     {
       // EncapsulatedContentInfo shall conform to CMS syntax (IETF RFC 3852).
-      var seqSeq = new Asn1SequenceDecoder(buf);
+      var contentInfoSeq = new Asn1SequenceDecoder(buf);
 
       // EncapsulatedContentInfo.eContentType shall be the object identifier for the TSTInfo data structure
       var tstInfoId = buf.ReadOid();
@@ -188,7 +188,7 @@ namespace DorreTor.TsaBase
       buf.SkipTag(Asn1Tag.OctetString);
 
       DecodeTimeStampTokenInfo(buf);
-      seqSeq.End();
+      contentInfoSeq.End();
     }
 
     void EncodeCertificates(Asn1Block buf)
@@ -205,10 +205,10 @@ namespace DorreTor.TsaBase
     void DecodeCertificates(Asn1Block buf)
     {
       if (buf.PeekTag() == Asn1Tag.Cons0) {
-        var implicitSeqSeq = new Asn1SequenceDecoder(buf, Asn1Tag.Cons0);
+        var certificatesSeq = new Asn1SequenceDecoder(buf, Asn1Tag.Cons0);
         var encodedCert = buf.ReadWithTag(Asn1Tag.Sequence);
         SignerInfo.SigningCert = new X509Certificate2(encodedCert);
-        implicitSeqSeq.End();
+        certificatesSeq.End();
       }
     }
 

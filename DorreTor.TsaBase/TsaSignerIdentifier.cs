@@ -48,11 +48,11 @@ namespace DorreTor.TsaBase
     public void Decode(Asn1Block buf)
     {
       if (buf.PeekTag() == Asn1Tag.Sequence) {
-        var cert = new Asn1SequenceDecoder(buf);
+        var issuerAndSerial = new Asn1SequenceDecoder(buf);
         m_Issuer = new X500DistinguishedName(buf.ReadWithTag(Asn1Tag.Sequence));
         m_SerialNumber = new CertificateSerialNumber();
         m_SerialNumber.Decode(buf);
-        cert.End();
+        issuerAndSerial.End();
       }
       else {
         m_SubjectKeyIdentifier = buf.Read(Asn1Tag.OctetString);

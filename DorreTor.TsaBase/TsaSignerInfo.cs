@@ -233,16 +233,16 @@ namespace DorreTor.TsaBase
                 RSA rsa = (RSA)key;
                 RSAParameters parms = rsa.ExportParameters(false);
 
-                RSACryptoServiceProvider ret = new RSACryptoServiceProvider();
+                RSACryptoServiceProvider provider = new RSACryptoServiceProvider();
                 RSAParameters newparms = new RSAParameters();
                 newparms.Exponent = parms.Exponent;
                 newparms.Modulus = parms.Modulus;
-                ret.ImportParameters(newparms);
+                provider.ImportParameters(newparms);
 
-                using (ret)
+                using (provider)
                 using (HashAlgorithm hasher = TsaBaseUtil.MakeHashAlgorithm(this.m_Digest.AlgorithmId))
                 {
-                    return ret.VerifyData(this.m_SignedAttrs, hasher, this.m_Signature);
+                    return provider.VerifyData(this.m_SignedAttrs, hasher, this.m_Signature);
                 }
             }
         }
