@@ -602,21 +602,18 @@ namespace DorreTor.OcspBase
 		public void Decode(Asn1Block buf)
 		{
 			var end=new Asn1SequenceDecoder(buf);
-			do
+			// get the status
+			// read the Enum that contains Status
+			Status=(OcspResponseType)buf.Read(Asn1Tag.Enumerated)[0];
+
+			// read the optional part
+			if (Status==OcspResponseType.Good)
 			{
-				// get the status
-				// read the Enum that contains Status
-				Status=(OcspResponseType)buf.Read(Asn1Tag.Enumerated)[0];
+				// read tags for the response
+				buf.SkipTag(Asn1Tag.Cons0);
 
-				// read the optional part
-				if (Status==OcspResponseType.Good)
-				{
-					// read tags for the response
-					buf.SkipTag(Asn1Tag.Cons0);
-
-					DecodePositiveResponse(buf);
-				}
-			} while (false);
+				DecodePositiveResponse(buf);
+			}
 			end.End();
 		}
 		#endregion
