@@ -79,8 +79,8 @@ namespace DorreTor.OcspBase
 
 		private void DecodeNonceExtension(Asn1Block buf)
 		{
-			byte[] prologue=buf.Read(Asn1Tag.Cons2);
-			Asn1Block block=new Asn1Block(prologue, prologue.Length);
+			byte[] extensions=buf.Read(Asn1Tag.Cons2);
+			Asn1Block block=new Asn1Block(extensions, extensions.Length);
 			var endOfExtensions=new Asn1SequenceDecoder(block);
 			while (block.Location< endOfExtensions.EndLocation)
 			{
@@ -99,18 +99,15 @@ namespace DorreTor.OcspBase
 		{
 			var endOfDecoding=new Asn1SequenceDecoder(buf);
 			// skip the optional [0]
-			int tagLocation;
-			int tagSize;
-			Asn1Tag tag=Asn1Tag.Cons0;
-			tag=buf.PeekTag();
+			Asn1Tag tag=buf.PeekTag();
 			if (tag==Asn1Tag.Cons0)
 			{
-				buf.DecodeNext(out tag, out tagLocation, out tagSize);
+				buf.DecodeNext(out tag, out _, out _);
 				tag=buf.PeekTag();
 			}
 			if (tag==Asn1Tag.Cons1)
 			{
-				buf.DecodeNext(out tag, out tagLocation, out tagSize);
+				buf.DecodeNext(out tag, out _, out _);
 				tag=buf.PeekTag();
 			}
 			DecodeRequestList(buf);

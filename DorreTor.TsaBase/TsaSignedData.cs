@@ -83,10 +83,10 @@ namespace DorreTor.TsaBase
 
     public void Decode(Asn1Block buf)
     {
-      var s = buf.Location;
+      var start = buf.Location;
 
       // SignedData shall conform to CMS syntax (IETF RFC 3852).
-      var seqSeq = new Asn1SequenceDecoder(buf);
+      var signedDataSeq = new Asn1SequenceDecoder(buf);
 
       // SignedData.version shall be 3
       var version = buf.ReadInteger();
@@ -115,9 +115,9 @@ namespace DorreTor.TsaBase
       signerInfoSeq.End();
 
       // End of SignedData
-      seqSeq.End();
+      signedDataSeq.End();
 
-      m_RawData = buf.GetBytes(s, buf.Location - s);
+      m_RawData = buf.GetBytes(start, buf.Location - start);
     }
 
     #endregion
@@ -136,7 +136,7 @@ namespace DorreTor.TsaBase
       var buf = new Asn1Block();
       buf.StartSequence();
       buf.AddOid(SignedDataOid);
-      buf.StartExplicit(Asn1Tag.ContextSpecificC0);
+      buf.StartExplicit(Asn1Tag.Cons0);
       buf.AddData(m_RawData);
       buf.EndExplicit();
       buf.EndSequence();
@@ -152,10 +152,10 @@ namespace DorreTor.TsaBase
       buf.AddOid(TimestampInfoOid);
 
       // EncapsulatedContentInfo.eContent shall be an OCTET STRING containing the TSTInfo data structure
-      buf.StartExplicit(Asn1Tag.ContextSpecificC0);
+      buf.StartExplicit(Asn1Tag.Cons0);
 
       buf.MarkFixup();
-      buf.AddTag(Asn1Tag.OCTETSTRING);
+      buf.AddTag(Asn1Tag.OctetString);
 
       int startPos = buf.Location;
       EncodeTimeStampTokenInfo(buf);
@@ -174,7 +174,7 @@ namespace DorreTor.TsaBase
     void DecodeContentInfo(Asn1Block buf)
     {
       // EncapsulatedContentInfo shall conform to CMS syntax (IETF RFC 3852).
-      var seqSeq = new Asn1SequenceDecoder(buf);
+      var contentInfoSeq = new Asn1SequenceDecoder(buf);
 
       // EncapsulatedContentInfo.eContentType shall be the object identifier for the TSTInfo data structure
       var tstInfoId = buf.ReadOid();
@@ -184,11 +184,11 @@ namespace DorreTor.TsaBase
       }
 
       // EncapsulatedContentInfo.eContent shall be an OCTET STRING containing the TSTInfo data structure.
-      buf.SkipTag(Asn1Tag.ContextSpecificC0);
-      buf.SkipTag(Asn1Tag.OCTETSTRING);
+      buf.SkipTag(Asn1Tag.Cons0);
+      buf.SkipTag(Asn1Tag.OctetString);
 
       DecodeTimeStampTokenInfo(buf);
-      seqSeq.End();
+      contentInfoSeq.End();
     }
 
     void EncodeCertificates(Asn1Block buf)
@@ -199,16 +199,16 @@ namespace DorreTor.TsaBase
       buf.AddData(SignerInfo.SigningCert.RawData);
       buf.EndSequence();
 
-      buf.EndImplicit(Asn1Tag.ContextSpecificC0);
+      buf.EndImplicit(Asn1Tag.Cons0);
     }
 
     void DecodeCertificates(Asn1Block buf)
     {
-      if ((int) buf.PeekTag() == (int) Asn1Tag.ContextSpecificC0) {
-        var implicitSeqSeq = new Asn1SequenceDecoder(buf, Asn1Tag.ContextSpecificC0);
+      if (buf.PeekTag() == Asn1Tag.Cons0) {
+        var certificatesSeq = new Asn1SequenceDecoder(buf, Asn1Tag.Cons0);
         var encodedCert = buf.ReadWithTag(Asn1Tag.Sequence);
         SignerInfo.SigningCert = new X509Certificate2(encodedCert);
-        implicitSeqSeq.End();
+        certificatesSeq.End();
       }
     }
 
@@ -262,19 +262,18 @@ namespace DorreTor.TsaBase
 
       // TSTInfo.serialNumber shall be a positive integer assigned by the TSA to each
       // TimeStampToken itself that shall be unique for each TimeStampToken
-      m_SerialNumber = buf.Read(Asn1Tag.INTEGER);
+      m_SerialNumber = buf.Read(Asn1Tag.Integer);
 
       // TSTInfo.genTime shall be in UTC, i.e. "Z" rather than "+0000" seconds
       m_Time = buf.ReadGeneralTime();
 
       // Skip accuracy and ordering fields.
-      int extSeqStart, extSeqLen;
-      if (buf.PeekTag() == Asn1Tag.Sequence) buf.Get(Asn1Tag.Sequence, out extSeqStart, out extSeqLen);
-      if (buf.PeekTag() == Asn1Tag.BOOLEAN) buf.Get(Asn1Tag.BOOLEAN, out extSeqStart, out extSeqLen);
+      if (buf.PeekTag() == Asn1Tag.Sequence) buf.Get(Asn1Tag.Sequence, out _, out _);
+      if (buf.PeekTag() == Asn1Tag.BOOLEAN) buf.Get(Asn1Tag.BOOLEAN, out _, out _);
 
 
       // TSTInfo.nonce shall be equal to the nonce provided in the TimeStampReq (See 9.3).
-      if (buf.PeekTag() == Asn1Tag.INTEGER) {
+      if (buf.PeekTag() == Asn1Tag.Integer) {
         m_Nonce = buf.ReadInteger();
       }
 

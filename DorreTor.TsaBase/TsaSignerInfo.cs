@@ -81,7 +81,7 @@ namespace DorreTor.TsaBase
 
         private void EncodeAttributes(Asn1Block buf)
         {
-            buf.StartExplicit(Asn1Tag.ContextSpecific0);
+            buf.StartExplicit(Asn1Tag.Cons0);
             buf.StartSequence();
 
             buf.AddOid(TsaBaseUtil.AttrContentTypeOid);
@@ -118,7 +118,7 @@ namespace DorreTor.TsaBase
 
         private void DecodeAttributes(Asn1Block buf)
         {
-            Asn1SequenceDecoder seq = new Asn1SequenceDecoder(buf, Asn1Tag.ContextSpecific0);
+            Asn1SequenceDecoder seq = new Asn1SequenceDecoder(buf, Asn1Tag.Cons0);
             seq.End();
         }
 
@@ -148,7 +148,7 @@ namespace DorreTor.TsaBase
             //
             
             byte[] saveAttrs = buf.GetBytes(startAttrPos, attrSize);
-            saveAttrs[0] = 0x31;
+            saveAttrs[0] = (byte)Asn1Tag.Set;
 
             buf.StartSequence();
             buf.AddOid(m_SignatureAlgorithm);
@@ -207,7 +207,7 @@ namespace DorreTor.TsaBase
             int startAttrPos = buf.Location;
             DecodeAttributes(buf);
             m_SignedAttrs = buf.GetBytes(startAttrPos, buf.Location - startAttrPos);
-            m_SignedAttrs[0] = 0x31;
+            m_SignedAttrs[0] = (byte)Asn1Tag.Set;
 
             Asn1SequenceDecoder signSeq = new Asn1SequenceDecoder(buf);
             m_SignatureAlgorithm = buf.ReadOid();
@@ -233,16 +233,16 @@ namespace DorreTor.TsaBase
                 RSA rsa = (RSA)key;
                 RSAParameters parms = rsa.ExportParameters(false);
 
-                RSACryptoServiceProvider ret = new RSACryptoServiceProvider();
+                RSACryptoServiceProvider provider = new RSACryptoServiceProvider();
                 RSAParameters newparms = new RSAParameters();
                 newparms.Exponent = parms.Exponent;
                 newparms.Modulus = parms.Modulus;
-                ret.ImportParameters(newparms);
+                provider.ImportParameters(newparms);
 
-                using (ret)
+                using (provider)
                 using (HashAlgorithm hasher = TsaBaseUtil.MakeHashAlgorithm(this.m_Digest.AlgorithmId))
                 {
-                    return ret.VerifyData(this.m_SignedAttrs, hasher, this.m_Signature);
+                    return provider.VerifyData(this.m_SignedAttrs, hasher, this.m_Signature);
                 }
             }
         }
